@@ -501,10 +501,10 @@ namespace GifMake.Pages
                         continue;
                     }
 
-                    // The account is reloaded before the event is published, so subscribers see
+                    // The account is reloaded before the event is published, so MainViewModel sees
                     // the message only after the reload.
                     await UrlHelp.GetUserInfonAsync();
-                    _events.Publish("ReloadUserInfo");
+                    _events.Publish(new MsgHandle { Do = "UserInfo", Data = "Reload" });
                     Execute.PostToUIThread(() => { CloseCmd(); });
                     break;
                 }
