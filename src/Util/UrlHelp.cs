@@ -14,7 +14,7 @@ namespace GifMake.Util
     /// </summary>
     public class UrlHelp
     {
-        public static string BaseUrl = "http://open.api.example/index.php";
+        public static string BaseUrl = Environment.GetEnvironmentVariable("GIFMAKE_BASEURL") ?? "http://open.api.example/index.php";
         public static string SoftType = "27";
 
 
@@ -219,8 +219,9 @@ namespace GifMake.Util
 
                 return value;
             }
-            catch
+            catch (Exception e)
             {
+                LogWriter.Log(e, nameof(GetRegistry));
                 return string.Empty;
             }
 
@@ -248,8 +249,9 @@ namespace GifMake.Util
                         key.SetValue("Uid", uid);
                     }
                 }
-                catch (Exception)
+                catch (Exception e)
                 {
+                    LogWriter.Log(e, nameof(SetRegistry));
                 }
             }
             catch (Exception e)
