@@ -1,0 +1,12 @@
+using MahApps.Metro.Controls;
+
+namespace GifMake.Pages
+{
+    public partial class EncoderView : MetroWindow
+    {
+        public EncoderView()
+        {
+            InitializeComponent();
+        }
+    }
+}
