@@ -1,5 +1,5 @@
 // Stands in for the product's web service. Starts StubServer on 127.0.0.1.
-// Usage: dotnet run --project stubs/GifMake.Server -- [port] [version=2.0.0.0] [url=http://...] [user=id,name,packday ...]
+// Usage: dotnet run --project stubs/GifMake.Server -- [port] [version=2.0.0.0] [url=http://...]
 using System;
 using System.Threading;
 using GifMake.Server;
@@ -21,10 +21,6 @@ foreach (var arg in args)
             break;
         case "url":
             StubServer.DownloadUrl = pair[1];
-            break;
-        case "user":
-            var user = pair[1].Split(',');
-            StubServer.Login(user[0], user.Length > 1 ? user[1] : user[0], user.Length > 2 ? int.Parse(user[2]) : 0);
             break;
     }
 }

@@ -15,9 +15,13 @@ namespace GifMake.Server
 {
     public static class StubServer
     {
-        private record User(string Name, int PackDay, long EndTime);
+        internal record User(string Name, int PackDay, long EndTime);
 
-        private static readonly ConcurrentDictionary<string, User> _users = new();
+        /// <summary>
+        /// Users by id. Everyone who logs in here starts with no package, as no payment completes.
+        /// </summary>
+        internal static readonly ConcurrentDictionary<string, User> Users = new();
+        internal static readonly ConcurrentDictionary<string, string> Codes = new();
         private static readonly (string Id, string Name, string Price)[] _packs =
         {
             ("1", "季度会员", "30"),
@@ -47,15 +51,6 @@ namespace GifMake.Server
         public static void Stop()
         {
             _listener?.Close();
-        }
-
-        /// <summary>
-        /// Signs a user in, as the app has no login request yet; a member has packDay days left.
-        /// </summary>
-        public static void Login(string id, string name, int packDay)
-        {
-            var end = packDay > 0 ? DateTimeOffset.UtcNow.AddDays(packDay).ToUnixTimeSeconds() : 0;
-            _users[id] = new User(name, packDay, end);
         }
 
         private static async Task Serve(HttpListener listener)
@@ -93,11 +88,23 @@ namespace GifMake.Server
             var userId = q["user_id"] ?? "";
             switch ($"{q["class"]}/{q["type"]}")
             {
-                case "Stub/Login":
-                    Login(userId, q["username"] ?? userId, int.TryParse(q["pack_day"], out var days) ? days : 0);
+                case "User/SendCode":
+                    var sent = Random.Shared.Next(1000, 10000).ToString();
+                    Codes[q["mobile"] ?? ""] = sent;
+                    Console.WriteLine($"login code for {q["mobile"]}: {sent}");
                     return ok;
+                case "User/Login":
+                    var mobile = q["mobile"] ?? "";
+                    if (!Codes.TryGetValue(mobile, out var expected) || expected != q["code"])
+                    {
+                        return new { success = false, msg = "验证码错误" };
+                    }
+
+                    Codes.TryRemove(mobile, out _);
+                    Users.TryAdd("m" + mobile, new User(mobile, 0, 0));
+                    return new { success = true, result = new { user_id = "m" + mobile, open_key = Guid.NewGuid().ToString("N") } };
                 case "WeChat/GetUserInfo":
-                    if (!_users.TryGetValue(userId, out var user))
+                    if (!Users.TryGetValue(userId, out var user))
                     {
                         return fail;
                     }
@@ -116,7 +123,7 @@ namespace GifMake.Server
                         },
                     };
                 case "WeChat/Logout":
-                    return _users.TryRemove(userId, out _) ? ok : fail;
+                    return Users.TryRemove(userId, out _) ? ok : fail;
                 case "System/OpenStatistics":
                     Interlocked.Increment(ref _statistics);
                     return ok;

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Text.Json;
 using System.Threading.Tasks;
 using GifMake.Server;
 using GifMake.Util;
@@ -21,27 +22,44 @@ namespace GifMake.Tests
             Assert.ThrowsAny<Exception>(() => AesUtil.Decrypt(secret, "other"));
         }
 
+        /// <summary>
+        /// The requests LoginViewModel makes: send a code, a wrong code is refused, the right one
+        /// gives the user id, whose info is then read and saved encrypted.
+        /// </summary>
         [Fact]
-        public async Task LoginReadsUserInfoFromServerAndSavesItEncrypted()
+        public async Task PhoneLoginReadsUserInfoAndSavesItEncrypted()
         {
             UserConfig.Delete();
-            StubServer.Login("u1", "tester", 0);
+            var login = $"{UrlHelp.BaseUrl}?class=User&type=Login&token=YOUR_API_TOKEN&soft_type={UrlHelp.SoftType}&mobile=13800138000&code=";
+            Assert.True((await UrlHelp.GetAsync($"{UrlHelp.BaseUrl}?class=User&type=SendCode&token=YOUR_API_TOKEN&soft_type={UrlHelp.SoftType}&mobile=13800138000")).Item1);
 
-            Assert.True(await UrlHelp.GetUserInfonAsync("u1"));
+            var refused = JsonDocument.Parse((await UrlHelp.GetAsync(login + "0000x")).Item2).RootElement;
+            Assert.False(refused.GetProperty("success").GetBoolean());
+            Assert.Equal("验证码错误", refused.GetProperty("msg").GetString());
+
+            var result = JsonDocument.Parse((await UrlHelp.GetAsync(login + StubServer.Codes["13800138000"])).Item2).RootElement.GetProperty("result");
+            Assert.True(await UrlHelp.GetUserInfonAsync(result.GetProperty("user_id").GetString()));
 
             Assert.True(UserConfig.Instance.IsLogin);
-            Assert.Equal("tester", UserConfig.Instance.Nickname);
-            Assert.Equal("ou1", UserConfig.Instance.OpenId);
+            Assert.Equal("13800138000", UserConfig.Instance.Nickname);
             Assert.False(UserConfig.Instance.IsVip);
             var stored = AesUtil.Decrypt(File.ReadAllText(UserFile), "");
-            Assert.Contains("tester", stored);
+            Assert.Contains("13800138000", stored);
+        }
+
+        /// <summary>
+        /// Payments never complete on the stand-in, so a member is made here, by the tests alone.
+        /// </summary>
+        private static void AddUser(string id, string name, int packDay)
+        {
+            StubServer.Users[id] = new StubServer.User(name, packDay, packDay > 0 ? DateTimeOffset.UtcNow.AddDays(packDay).ToUnixTimeSeconds() : 0);
         }
 
         [Fact]
         public async Task MemberIsVipAndRenewalIsNoticed()
         {
             UserConfig.Delete();
-            StubServer.Login("vip", "会员", 90);
+            AddUser("vip", "会员", 90);
             UserConfig.Instance.Uid = "vip";
 
             Assert.True(await UrlHelp.GetUserInfonAsync());
@@ -49,7 +67,7 @@ namespace GifMake.Tests
             Assert.Equal(90, UserConfig.Instance.PackDay);
             Assert.False(await UrlHelp.CheckUserInfonAsync());
 
-            StubServer.Login("vip", "会员", 455);
+            AddUser("vip", "会员", 455);
             Assert.True(await UrlHelp.CheckUserInfonAsync());
             Assert.True(Convert.ToInt64(UserConfig.Instance.EndTime) > DateTimeOffset.UtcNow.AddDays(400).ToUnixTimeSeconds());
         }
@@ -57,7 +75,7 @@ namespace GifMake.Tests
         [Fact]
         public async Task LoggedOutUserIsNoLongerKnown()
         {
-            StubServer.Login("u2", "tester", 0);
+            AddUser("u2", "tester", 0);
             Assert.True(await UrlHelp.GetUserInfonAsync("u2"));
 
             UserConfig.Delete();
