@@ -1,3 +1,5 @@
+using FluentValidation;
+
 namespace GifMake.Pages
 {
     /// <summary>
