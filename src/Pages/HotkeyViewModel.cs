@@ -1,7 +1,6 @@
 using FluentValidation;
 using GifMake.Util;
 using MahApps.Metro.Controls;
-using NotifyIcon;
 using Stylet;
 using System;
 using System.Windows;

@@ -1,8 +1,5 @@
-using AGIF;
 using ColorPickerLib;
 using GifMake.Controls;
-using GifMake.Modules;
-using GifMake.ViewModels;
 using System;
 using System.Drawing;
 using System.Windows;

@@ -470,6 +470,10 @@ namespace GifMake.Pages
             {
                 Guide = false;
             }
+            if (message.Do == "KeyHook" && message.Data.ToString() == "ResetReg")
+            {
+                RegisterHotkeys();
+            }
             if (message.Do == "UserInfo" && message.Data.ToString() == "Reload")
             {
                 _ = _dialogCoordinator.ShowMessageAsync(this, "", "恭喜您成为示例gif制作工具VIP，软件功能将无限制使用。", MessageDialogStyle.Affirmative, new MetroDialogSettings() { AffirmativeButtonText = "关闭", DefaultButtonFocus = MessageDialogResult.Affirmative });
@@ -580,6 +584,7 @@ namespace GifMake.Pages
             _ws = WindowState;
             WindowState = WindowState.Minimized;
             RecorderViewModel viewModel = _ioc.Get<RecorderViewModel>();
+            _recorder = viewModel;
             viewModel.ShowMain = async s => await ShowMainAsync(s);
 
             _windowManager.ShowWindow(viewModel);
@@ -703,6 +708,7 @@ namespace GifMake.Pages
             var oldState = WindowState;
             WindowState = WindowState.Minimized;
             RecorderViewModel viewModel = _ioc.Get<RecorderViewModel>();
+            _recorder = viewModel;
             // A screen recording is inserted at the current selection through the insert dialog.
             // The dialog works on a copy, so cancelling leaves the project as it was.
             viewModel.ShowMain = s =>
@@ -766,6 +772,9 @@ namespace GifMake.Pages
                 // Project.Frames as it was. The exception is swallowed and the loading state is
                 // still cleared.
                 Project.Frames = ActionStack.Undo(Other.CopyList(Project.Frames));
+                // Undo can restore or drop frames, so the list view is trimmed or extended to match first.
+                while (Frames.Count > Project.Frames.Count) Frames.RemoveAt(Frames.Count - 1);
+                LoadSelected(Frames.Count, null);
                 UpdateSelected(0, Project.Frames.Count - 1);
             }
             catch (Exception)
@@ -1841,6 +1850,15 @@ namespace GifMake.Pages
                 HideLoading();
                 PanelClose();
             });
+        }
+
+        /// <summary>
+        /// Shows the selected frame cut to the crop box in the crop panel.
+        /// </summary>
+        private void CropChange()
+        {
+            CropImage = ImageMethods.CropFrom(Project.Frames[SelectedIndex].Path, new Int32Rect((int)CropRect.Left, (int)CropRect.Top,
+                (int)CropRect.Width, (int)CropRect.Height));
         }
 
         #endregion 裁剪
