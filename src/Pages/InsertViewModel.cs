@@ -74,5 +74,14 @@ namespace GifMake.Pages
                 this.OnPropertyChanged(nameof(After));
             }
         }
+        /// <summary>
+        /// Puts NewList into ActualList before or after the frame at InsertAt, and closes the
+        /// dialog as confirmed.
+        /// </summary>
+        public void Insert()
+        {
+            this.ActualList.InsertRange(this.After ? this.InsertAt + 1 : this.InsertAt, this.NewList);
+            this.RequestClose(true);
+        }
     }
 }

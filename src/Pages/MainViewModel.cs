@@ -1186,7 +1186,7 @@ namespace GifMake.Pages
                     {
                         // The Add action records the insertion point and how many frames were
                         // added, so that undo can remove exactly that range.
-                        ActionStack.SaveState(ActionStack.EditAction.Add, SelectedIndex, newp.Frames.Count);
+                        ActionStack.SaveState(ActionStack.EditAction.Add, dialog.After ? SelectedIndex + 1 : SelectedIndex, newp.Frames.Count);
                         Project.Frames = dialog.ActualList;
                         LoadSelectedStarter(SelectedIndex, Project.Frames.Count - 1);
                         HideLoading();
