@@ -1,0 +1,12 @@
+using System.Windows.Controls;
+
+namespace GifMake.Pages
+{
+    public partial class ContactView : UserControl
+    {
+        public ContactView()
+        {
+            InitializeComponent();
+        }
+    }
+}
