@@ -1,6 +1,5 @@
 using System;
 using System.Windows;
-using System.Windows.Input;
 using System.Windows.Media;
 
 namespace GifMake.Pages
@@ -22,11 +21,6 @@ namespace GifMake.Pages
             viewModel.X = (int)Math.Round(Left) + 1;
             viewModel.Y = (int)Math.Round(Top) + 31;
             viewModel.Scale = VisualTreeHelper.GetDpi(this).DpiScaleX;
-        }
-
-        private void TitleBar_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
-        {
-            DragMove();
         }
 
         /// <summary>
