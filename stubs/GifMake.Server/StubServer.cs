@@ -101,8 +101,9 @@ namespace GifMake.Server
                     }
 
                     Codes.TryRemove(mobile, out _);
-                    Users.TryAdd("m" + mobile, new User(mobile, 0, 0));
-                    return new { success = true, result = new { user_id = "m" + mobile, open_key = Guid.NewGuid().ToString("N") } };
+                    var id = "m" + mobile;
+                    Users.TryAdd(id, new User(mobile, 0, 0));
+                    return new { success = true, result = new { user_id = id, open_key = Guid.NewGuid().ToString("N") } };
                 case "WeChat/GetUserInfo":
                     if (!Users.TryGetValue(userId, out var user))
                     {

@@ -42,6 +42,7 @@ namespace GifMake.Tests
 
             Assert.True(UserConfig.Instance.IsLogin);
             Assert.Equal("13800138000", UserConfig.Instance.Nickname);
+            Assert.Equal("om13800138000", UserConfig.Instance.OpenId);
             Assert.False(UserConfig.Instance.IsVip);
             var stored = AesUtil.Decrypt(File.ReadAllText(UserFile), "");
             Assert.Contains("13800138000", stored);
