@@ -36,7 +36,7 @@ namespace Stylet
                 _ => null,
             };
             if (handlerType != null)
-                return Delegate.CreateDelegate(handlerType, new Invoker(Method, element), nameof(Invoker.OnEvent));
+                return Delegate.CreateDelegate(handlerType, new Invoker(Method, element), typeof(Invoker).GetMethod(nameof(Invoker.OnEvent)));
             return new Invoker(Method, element);
         }
 

@@ -87,15 +87,9 @@ namespace Stylet
         }
 
         /// <summary>
-        /// Runs the action now when on the UI thread, else queues it there.
+        /// Runs the action on the UI thread and waits for it; its exception reaches the caller.
         /// </summary>
-        public static void OnUIThread(Action action)
-        {
-            if (OnUIThreadNow)
-                action();
-            else
-                Dispatcher.BeginInvoke(action);
-        }
+        public static void OnUIThread(Action action) => OnUIThreadSync(action);
 
         public static void OnUIThreadSync(Action action)
         {

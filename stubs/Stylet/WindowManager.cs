@@ -1,6 +1,7 @@
 // Stand-in for Stylet's view and window managers: a view model's view is the class of the same
 // name with "View" for "ViewModel"; it gets the view model as DataContext, and a screen is told
-// when its view loads, its window opens and closes.
+// when its view loads, its window opens and closes. A dialog is owned by the active window; a
+// window opened with ShowWindow has no owner.
 using System;
 using System.Linq;
 using System.Windows;
@@ -52,7 +53,7 @@ namespace Stylet
         private Window CreateWindow(object viewModel, bool isDialog)
         {
             var window = (Window)_viewManager.CreateAndBindViewForModelIfNecessary(viewModel);
-            var owner = Application.Current.Windows.OfType<Window>().FirstOrDefault(w => w.IsActive);
+            var owner = isDialog ? Application.Current.Windows.OfType<Window>().FirstOrDefault(w => w.IsActive) : null;
             if (owner != null && owner != window)
                 window.Owner = owner;
             if (viewModel is Screen screen)
