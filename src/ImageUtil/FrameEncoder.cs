@@ -1,10 +1,12 @@
 using System;
 using System.Collections.Generic;
+using System.ComponentModel;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Threading;
 using GifMake.Util;
+using ImageMagick;
 using SixLabors.ImageSharp;
 using SixLabors.ImageSharp.Formats.Gif;
 using SixLabors.ImageSharp.PixelFormats;
@@ -19,20 +21,25 @@ namespace GifMake.ImageUtil
     public static class FrameEncoder
     {
         /// <summary>
-        /// Writes an animated GIF. A repeat count of 0 loops forever and -1 plays once.
+        /// Writes an animated GIF. A repeat count of 0 loops forever and -1 plays once. Delays are
+        /// rounded to hundredths of a second, and a frame of another size is fitted to the first.
         /// </summary>
         public static void Gif(IList<string> paths, IList<int> delays, string output, int repeatCount, int maxColors,
             GifEncoderType type, bool globalColorTable, Action<int> progress, CancellationToken token)
         {
             using Image<Rgba32> gif = Image.Load<Rgba32>(paths[0]);
-            gif.Frames.RootFrame.Metadata.GetGifMetadata().FrameDelay = delays[0] / 10;
+            gif.Frames.RootFrame.Metadata.GetGifMetadata().FrameDelay = (delays[0] + 5) / 10;
             progress(1);
 
             for (int i = 1; i < paths.Count; i++)
             {
                 token.ThrowIfCancellationRequested();
                 using Image<Rgba32> frame = Image.Load<Rgba32>(paths[i]);
-                gif.Frames.AddFrame(frame.Frames.RootFrame).Metadata.GetGifMetadata().FrameDelay = delays[i] / 10;
+                if (frame.Size() != gif.Size())
+                {
+                    frame.Mutate(c => c.Resize(gif.Width, gif.Height));
+                }
+                gif.Frames.AddFrame(frame.Frames.RootFrame).Metadata.GetGifMetadata().FrameDelay = (delays[i] + 5) / 10;
                 progress(i + 1);
             }
 
@@ -51,6 +58,30 @@ namespace GifMake.ImageUtil
                 }
             };
             gif.Save(output, encoder);
+        }
+
+        /// <summary>
+        /// Writes a layered Photoshop file: the first frame as the flat picture, then one layer a
+        /// frame in frame order, run-length compressed only when asked.
+        /// </summary>
+        public static void Psd(IList<string> paths, string output, bool compress, Action<int> progress, CancellationToken token)
+        {
+            using var layers = new MagickImageCollection();
+            layers.Add(new MagickImage(paths[0]));
+            for (int i = 0; i < paths.Count; i++)
+            {
+                token.ThrowIfCancellationRequested();
+                var layer = new MagickImage(paths[i]);
+                layer.Label = "Frame " + i;
+                layers.Add(layer);
+                progress(i + 1);
+            }
+
+            foreach (IMagickImage<byte> image in layers)
+            {
+                image.Settings.Compression = compress ? CompressionMethod.RLE : CompressionMethod.NoCompression;
+            }
+            layers.Write(output, MagickFormat.Psd);
         }
 
         /// <summary>
@@ -93,21 +124,31 @@ namespace GifMake.ImageUtil
 
         /// <summary>
         /// Runs ffmpeg with the arguments and waits for it; a failed run throws with its output.
+        /// Without a path set, ffmpeg is looked up on the PATH.
         /// </summary>
         public static void Ffmpeg(string ffmpegPath, string arguments, CancellationToken token)
         {
-            if (string.IsNullOrWhiteSpace(ffmpegPath) || !File.Exists(ffmpegPath))
+            if (!string.IsNullOrWhiteSpace(ffmpegPath) && !File.Exists(ffmpegPath))
             {
                 throw new FileNotFoundException("未找到 FFmpeg，请在设置中指定 FFmpeg 的位置。", ffmpegPath);
             }
 
-            var info = new ProcessStartInfo(ffmpegPath, arguments)
+            var info = new ProcessStartInfo(string.IsNullOrWhiteSpace(ffmpegPath) ? "ffmpeg" : ffmpegPath, arguments)
             {
                 UseShellExecute = false,
                 CreateNoWindow = true,
                 RedirectStandardError = true
             };
-            using Process process = Process.Start(info);
+            Process started;
+            try
+            {
+                started = Process.Start(info);
+            }
+            catch (Win32Exception)
+            {
+                throw new FileNotFoundException("未找到 FFmpeg，请在设置中指定 FFmpeg 的位置。", info.FileName);
+            }
+            using Process process = started;
             using (token.Register(() => process.Kill()))
             {
                 string output = process.StandardError.ReadToEnd();

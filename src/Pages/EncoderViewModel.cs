@@ -115,10 +115,9 @@ namespace GifMake.Pages
                         item.IsIndeterminate = false;
                         break;
 
-                    default:
-                        item.Status = Status.Error.ToString();
-                        item.Text = "暂不支持保存为 PSD 文件。";
-                        return;
+                    case Export.Photoshop:
+                        FrameEncoder.Psd(paths, param.Filename, param.Compress, i => item.CurrentFrame = i, token);
+                        break;
                 }
 
                 item.SizeInBytes = new FileInfo(param.Filename).Length;

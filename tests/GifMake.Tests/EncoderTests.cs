@@ -5,6 +5,7 @@ using System.Linq;
 using System.Threading;
 using GifMake.ImageUtil;
 using GifMake.Util;
+using ImageMagick;
 using SixLabors.ImageSharp;
 using SixLabors.ImageSharp.Formats.Gif;
 using SixLabors.ImageSharp.PixelFormats;
@@ -38,19 +39,55 @@ namespace GifMake.Tests
         }
 
         [Fact]
-        public void GifHoldsEveryFrameWithItsDelayAndLoopsForever()
+        public void GifHoldsEveryFrameWithItsRoundedDelayAndLoopsForever()
         {
             List<string> frames = WriteFrames(new Rgba32(255, 0, 0), new Rgba32(0, 255, 0), new Rgba32(0, 0, 255));
             string output = Path.Combine(_folder, "out.gif");
             var progress = new List<int>();
 
-            FrameEncoder.Gif(frames, new[] { 100, 200, 50 }, output, 0, 256, GifEncoderType.GifMake, false, progress.Add, CancellationToken.None);
+            FrameEncoder.Gif(frames, new[] { 104, 66, 9 }, output, 0, 256, GifEncoderType.GifMake, false, progress.Add, CancellationToken.None);
 
             using Image<Rgba32> gif = Image.Load<Rgba32>(output);
             Assert.Equal(3, gif.Frames.Count);
-            Assert.Equal(new[] { 10, 20, 5 }, gif.Frames.Select((ImageFrame<Rgba32> f) => f.Metadata.GetGifMetadata().FrameDelay));
+            Assert.Equal(new[] { 10, 7, 1 }, gif.Frames.Select((ImageFrame<Rgba32> f) => f.Metadata.GetGifMetadata().FrameDelay));
             Assert.Equal(0, gif.Metadata.GetGifMetadata().RepeatCount);
             Assert.Equal(new Rgba32(0, 255, 0), gif.Frames[1][20, 15]);
+            Assert.Equal(new[] { 1, 2, 3 }, progress);
+        }
+
+        [Fact]
+        public void GifFitsAFrameOfAnotherSizeToTheFirst()
+        {
+            List<string> frames = WriteFrames(new Rgba32(255, 0, 0));
+            string other = Path.Combine(_folder, "other.png");
+            using (var image = new Image<Rgba32>(80, 20, new Rgba32(0, 0, 255)))
+            {
+                image.SaveAsPng(other);
+            }
+            string output = Path.Combine(_folder, "mixed.gif");
+
+            FrameEncoder.Gif(new[] { frames[0], other }, new[] { 100, 100 }, output, 0, 256, GifEncoderType.GifMake, false, _ => { }, CancellationToken.None);
+
+            using Image<Rgba32> gif = Image.Load<Rgba32>(output);
+            Assert.Equal(2, gif.Frames.Count);
+            Assert.Equal(new Size(40, 30), gif.Size());
+            Assert.Equal(new Rgba32(0, 0, 255), gif.Frames[1][20, 15]);
+        }
+
+        [Fact]
+        public void PsdHoldsALayerForEachFrameInOrder()
+        {
+            List<string> frames = WriteFrames(new Rgba32(255, 0, 0), new Rgba32(0, 255, 0), new Rgba32(0, 0, 255));
+            string output = Path.Combine(_folder, "out.psd");
+            var progress = new List<int>();
+
+            FrameEncoder.Psd(frames, output, false, progress.Add, CancellationToken.None);
+
+            using var psd = new MagickImageCollection(output);
+            Assert.Equal(1 + frames.Count, psd.Count);
+            Assert.Equal(new[] { "Frame 0", "Frame 1", "Frame 2" }, psd.Skip(1).Select(layer => layer.Label));
+            Assert.Equal(new[] { 255, 0, 0 }, psd.Skip(1).Select(layer => (int)layer.GetPixels().GetPixel(20, 15).GetChannel(0)));
+            Assert.Equal(CompressionMethod.NoCompression, psd[1].Compression);
             Assert.Equal(new[] { 1, 2, 3 }, progress);
         }
 
