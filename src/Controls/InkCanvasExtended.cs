@@ -38,11 +38,14 @@ namespace GifMake.Controls
         }
 
         /// <summary>
-        /// A new eraser shape takes effect only when the editing mode is set again.
+        /// A new eraser shape takes effect only when the editing mode is set again. A size of 0 or
+        /// less (a setting not yet chosen) keeps the current shape.
         /// </summary>
         private static void OnEraserChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
             var canvas = (InkCanvasExtended)d;
+            if (canvas.EraserWidth <= 0 || canvas.EraserHeight <= 0)
+                return;
             canvas.EraserShape = canvas.EraserTip == StylusTip.Rectangle
                 ? new RectangleStylusShape(canvas.EraserWidth, canvas.EraserHeight)
                 : new EllipseStylusShape(canvas.EraserWidth, canvas.EraserHeight);

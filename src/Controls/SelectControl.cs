@@ -1,4 +1,5 @@
 using System;
+using System.ComponentModel;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
@@ -38,14 +39,26 @@ namespace GifMake.Controls
             set => SetValue(SelectedProperty, value);
         }
 
+        /// <summary>
+        /// The box follows a new region, and the edges of the region when they change in place.
+        /// </summary>
         private static void OnSelectedChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
             var control = (SelectControl)d;
-            SelectRegin region = control.Selected ?? SelectRegin.Empty;
-            SetLeft(control._rect, region.Left);
-            SetTop(control._rect, region.Top);
-            control._rect.Width = Math.Max(0, region.Width);
-            control._rect.Height = Math.Max(0, region.Height);
+            if (e.OldValue is SelectRegin old) old.PropertyChanged -= control.Region_PropertyChanged;
+            if (e.NewValue is SelectRegin region) region.PropertyChanged += control.Region_PropertyChanged;
+            control.PlaceBox();
+        }
+
+        private void Region_PropertyChanged(object sender, PropertyChangedEventArgs e) => PlaceBox();
+
+        private void PlaceBox()
+        {
+            SelectRegin region = Selected ?? SelectRegin.Empty;
+            SetLeft(_rect, region.Left);
+            SetTop(_rect, region.Top);
+            _rect.Width = Math.Max(0, region.Width);
+            _rect.Height = Math.Max(0, region.Height);
         }
 
         protected override void OnMouseLeftButtonDown(MouseButtonEventArgs e)

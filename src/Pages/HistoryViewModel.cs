@@ -247,12 +247,14 @@ namespace GifMake.Pages
                 catch (System.Exception)
                 {
                 }
-
-                Execute.OnUIThread(() =>
+                finally
                 {
-                    Loading = false;
-                    this.NotifyOfPropertyChange(nameof(this.Loading));
-                });
+                    Execute.OnUIThread(() =>
+                    {
+                        Loading = false;
+                        this.NotifyOfPropertyChange(nameof(this.Loading));
+                    });
+                }
             });
         }
 

@@ -134,8 +134,8 @@ namespace GifMake.Pages
                 _isImportVis = value;
                 // The play buttons depend on the import screen being hidden, so their availability
                 // is refreshed whenever it changes.
-                OnPropertyChanged(nameof(CanStartPlay));
-                OnPropertyChanged(nameof(CanStopPlay));
+                OnPropertyChanged(nameof(CanStartPlayFrame));
+                OnPropertyChanged(nameof(CanStopPlayFrame));
                 OnPropertyChanged();
             }
         }
@@ -1479,12 +1479,12 @@ namespace GifMake.Pages
             {
                 if (Equals(IsPlay, value)) return;
                 _isPlay = value;
-                OnPropertyChanged(nameof(CanStopPlay));
+                OnPropertyChanged(nameof(CanStopPlayFrame));
                 OnPropertyChanged();
             }
         }
 
-        public bool CanStartPlay => !IsImportVis;
+        public bool CanStartPlayFrame => !IsImportVis;
 
         public void StartPlayFrame()
         {
@@ -1495,7 +1495,7 @@ namespace GifMake.Pages
             IsPlay = true;
         }
 
-        public bool CanStopPlay => !IsImportVis && IsPlay == true;
+        public bool CanStopPlayFrame => !IsImportVis && IsPlay == true;
 
         public void StopPlayFrame()
         {
@@ -1651,16 +1651,18 @@ namespace GifMake.Pages
                     .Select(o => o.FrameNumber)
                     .ToList());
 
-            // Movement is turned off while the overlay is rendered. This is so the move handles in
-            // MoveResizeControl do not appear in the captured image, and it is turned back on
-            // right after.
+            // Movement and resizing are turned off while the overlay is rendered. This is so the
+            // frame and handle of MoveResizeControl do not appear in the captured image, and they
+            // are turned back on right after.
             control.CanMove = false;
+            control.CanResize = false;
 
             // The overlay is rendered at the size of frame 0 and drawn at the origin of every
             // selected frame. This assumes all frames share that size.
             var render = GetScaledRender(control, 1, 96.0, GetSize(Project.Frames[0].Path));
 
             control.CanMove = true;
+            control.CanResize = true;
             _ = Task.Factory.StartNew(() =>
             {
                 List<int> overlaped = OverlayAsync(render, 96.0);
@@ -1791,7 +1793,9 @@ namespace GifMake.Pages
             set
             {
                 if (Equals(_cropRect, value)) return;
+                if (_cropRect != null) _cropRect.PropertyChanged -= CropRect_PropertyChanged;
                 _cropRect = value;
+                if (_cropRect != null) _cropRect.PropertyChanged += CropRect_PropertyChanged;
                 // CanCrop is notified by name, so whatever binds to it is refreshed when the
                 // region changes.
                 OnPropertyChanged("CanCrop");
@@ -1850,6 +1854,16 @@ namespace GifMake.Pages
                 HideLoading();
                 PanelClose();
             });
+        }
+
+        /// <summary>
+        /// A typed edge changes the region in place; the preview follows once the width or height
+        /// it changes is told.
+        /// </summary>
+        private void CropRect_PropertyChanged(object sender, System.ComponentModel.PropertyChangedEventArgs e)
+        {
+            if (e.PropertyName is nameof(SelectRegin.Width) or nameof(SelectRegin.Height))
+                CropChange();
         }
 
         /// <summary>
@@ -2143,6 +2157,7 @@ namespace GifMake.Pages
                 CanSaveOutFile = false;
                 return;
             }
+            CanSaveOutFile = true;
 
             if (!string.IsNullOrWhiteSpace(outputFolder) && !Path.IsPathRooted(outputFolder) && !string.IsNullOrWhiteSpace(GetOutputFolder()))
             {
@@ -2155,8 +2170,6 @@ namespace GifMake.Pages
 
         public void SelectOutDir()
         {
-            CanSaveOutFile = false;
-
             try
             {
                 string outputFolder = GetOutputFolder();
@@ -2482,13 +2495,17 @@ namespace GifMake.Pages
                         Directory.Delete(di.FullName, true);
                         break;
 
+                    case Export.Project:
+
+                        SaveProject(fileNameTemp, saveToClipboard);
+                        break;
+
                     default:
 
                         throw new ArgumentOutOfRangeException();
                 }
 
-                // Image exports finish above. Project export has no case in the switch and throws
-                // into the catch.
+                // Image and project exports finish above.
                 if (Config.Instance.SaveType != Export.Images && Config.Instance.SaveType != Export.Project)
                 {
                     SaveAsync(Project.Frames, param, 1.0, projectToo, Config.Instance.SaveType == Export.Gif);
@@ -3143,6 +3160,8 @@ namespace GifMake.Pages
             ProgressVis = false;
             IsIndeterminate = false;
             Cursor = Cursors.Arrow;
+            // An edit behind the load may have saved undo state.
+            NotifyOfPropertyChange(() => CanRevokeCmd);
         }
 
         /// <summary>

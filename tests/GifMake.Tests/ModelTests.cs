@@ -1,5 +1,7 @@
+using System.Collections.Generic;
 using System.IO;
 using System.Threading;
+using GifMake.Model;
 using GifMake.Util;
 using Xunit;
 
@@ -41,6 +43,26 @@ namespace GifMake.Tests
 
             FrameRate.Stop();
             Assert.Equal(66, FrameRate.GetMilliseconds(null));
+        }
+
+        /// <summary>
+        /// The crop fields change the region in place; the box, size text and preview follow
+        /// what it tells.
+        /// </summary>
+        [Fact]
+        public void TypedCropEdgeTellsItselfThenTheSizeItChanges()
+        {
+            var region = new SelectRegin { Left = 10, Top = 5, Right = 50, Bottom = 25 };
+            var told = new List<string>();
+            region.PropertyChanged += (s, e) => told.Add(e.PropertyName);
+
+            region.Right = 70;
+            region.Top = 0;
+            region.Top = 0;
+
+            Assert.Equal(new[] { "Right", "Width", "Top", "Height" }, told);
+            Assert.Equal(60, region.Width);
+            Assert.Equal(25, region.Height);
         }
     }
 }
