@@ -67,20 +67,17 @@ namespace GifMake.ImageUtil
         public static void Psd(IList<string> paths, string output, bool compress, Action<int> progress, CancellationToken token)
         {
             using var layers = new MagickImageCollection();
-            layers.Add(new MagickImage(paths[0]));
             for (int i = 0; i < paths.Count; i++)
             {
                 token.ThrowIfCancellationRequested();
                 var layer = new MagickImage(paths[i]);
                 layer.Label = "Frame " + i;
+                layer.Settings.Compression = compress ? CompressionMethod.RLE : CompressionMethod.NoCompression;
                 layers.Add(layer);
                 progress(i + 1);
             }
 
-            foreach (IMagickImage<byte> image in layers)
-            {
-                image.Settings.Compression = compress ? CompressionMethod.RLE : CompressionMethod.NoCompression;
-            }
+            layers.Insert(0, layers[0].Clone());
             layers.Write(output, MagickFormat.Psd);
         }
 
@@ -128,11 +125,6 @@ namespace GifMake.ImageUtil
         /// </summary>
         public static void Ffmpeg(string ffmpegPath, string arguments, CancellationToken token)
         {
-            if (!string.IsNullOrWhiteSpace(ffmpegPath) && !File.Exists(ffmpegPath))
-            {
-                throw new FileNotFoundException("未找到 FFmpeg，请在设置中指定 FFmpeg 的位置。", ffmpegPath);
-            }
-
             var info = new ProcessStartInfo(string.IsNullOrWhiteSpace(ffmpegPath) ? "ffmpeg" : ffmpegPath, arguments)
             {
                 UseShellExecute = false,
