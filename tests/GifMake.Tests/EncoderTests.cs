@@ -29,13 +29,15 @@ namespace GifMake.Tests
 
         private List<string> WriteFrames(params Rgba32[] colors)
         {
-            return colors.Select((color, i) =>
-            {
-                string path = Path.Combine(_folder, $"frame {i}.png");
-                using var image = new Image<Rgba32>(40, 30, color);
-                image.SaveAsPng(path);
-                return path;
-            }).ToList();
+            return colors.Select((color, i) => WriteImage($"frame {i}.png", 40, 30, color)).ToList();
+        }
+
+        private string WriteImage(string name, int width, int height, Rgba32 color)
+        {
+            string path = Path.Combine(_folder, name);
+            using var image = new Image<Rgba32>(width, height, color);
+            image.SaveAsPng(path);
+            return path;
         }
 
         [Fact]
@@ -59,11 +61,7 @@ namespace GifMake.Tests
         public void GifFitsAFrameOfAnotherSizeToTheFirst()
         {
             List<string> frames = WriteFrames(new Rgba32(255, 0, 0));
-            string other = Path.Combine(_folder, "other.png");
-            using (var image = new Image<Rgba32>(80, 20, new Rgba32(0, 0, 255)))
-            {
-                image.SaveAsPng(other);
-            }
+            string other = WriteImage("other.png", 80, 20, new Rgba32(0, 0, 255));
             string output = Path.Combine(_folder, "mixed.gif");
 
             FrameEncoder.Gif(new[] { frames[0], other }, new[] { 100, 100 }, output, 0, 256, GifEncoderType.GifMake, false, _ => { }, CancellationToken.None);
@@ -118,11 +116,7 @@ namespace GifMake.Tests
         public void WatermarkIsDrawnOnCopiesInTheLowerRightCorner()
         {
             List<string> frames = WriteFrames(new Rgba32(255, 255, 255));
-            string mark = Path.Combine(_folder, "mark.png");
-            using (var image = new Image<Rgba32>(10, 5, new Rgba32(0, 0, 0)))
-            {
-                image.SaveAsPng(mark);
-            }
+            string mark = WriteImage("mark.png", 10, 5, new Rgba32(0, 0, 0));
 
             List<string> stamped = FrameEncoder.Stamp(frames, mark, Path.Combine(_folder, "stamped"));
 
