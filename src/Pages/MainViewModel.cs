@@ -1479,17 +1479,18 @@ namespace GifMake.Pages
             {
                 if (Equals(IsPlay, value)) return;
                 _isPlay = value;
+                OnPropertyChanged(nameof(CanStartPlayFrame));
                 OnPropertyChanged(nameof(CanStopPlayFrame));
                 OnPropertyChanged();
             }
         }
 
-        public bool CanStartPlayFrame => !IsImportVis;
+        public bool CanStartPlayFrame => !IsImportVis && IsPlay != true;
 
         public void StartPlayFrame()
         {
-            // The tick handler is attached on start and detached in StopPlay. Starting twice
-            // without stopping would attach it twice and advance two frames per tick.
+            // The tick handler is attached on start and detached in StopPlay. The guard disables
+            // Play while playing, so the handler is never attached twice.
             _timerPreview.Tick += TimerPreview_Tick;
             _timerPreview.Start();
             IsPlay = true;

@@ -312,7 +312,16 @@ namespace GifMake.Pages {
                 Fps = 15;
         }
 
+        /// <summary>
+        /// Keeps the geometry and Fps for the next recorder; in full screen, the geometry from
+        /// before it.
+        /// </summary>
         protected override void OnClose() {
+            Config.Instance.RecorderTop = IsFullScreen ? oy : Top;
+            Config.Instance.RecorderLeft = IsFullScreen ? ox : Left;
+            Config.Instance.RecorderWidth = IsFullScreen ? ow : Width;
+            Config.Instance.RecorderHeight = IsFullScreen ? oh : Height;
+            Config.Instance.LatestFps = Fps;
             Config.Save();
 
             base.OnClose();
@@ -476,13 +485,15 @@ namespace GifMake.Pages {
                 _stopRequested = true;
                 // Persisted before the window closes and the project is handed on.
                 Project.Persist();
-                // Puts back the geometry saved in ox/oy/ow/oh.
-                Left = ox;
-                Top = oy;
-                Width = ow;
-                Height = oh;
-                W = ow;
-                H = oh;
+                // Puts back the geometry saved in ox/oy/ow/oh when full screen replaced it.
+                if (IsFullScreen) {
+                    Left = ox;
+                    Top = oy;
+                    Width = ow;
+                    Height = oh;
+                    W = ow;
+                    H = oh;
+                }
                 await Task.Delay(100);
                 RequestClose();
                 ShowMain?.Invoke(Project);
@@ -544,8 +555,7 @@ namespace GifMake.Pages {
         }
 
         private async void NormalAsync_Elapsed(object sender, EventArgs e) {
-            // Captures from X and Y, while the other handlers use the scaled _x and _y.
-            _captureTask = Task.Factory.StartNew(() => Native.Capture(_size, X, Y));
+            _captureTask = Task.Factory.StartNew(() => Native.Capture(_size, _x, _y));
 
             var rt = await _captureTask;
             var bt = rt;
