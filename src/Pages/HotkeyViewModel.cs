@@ -32,6 +32,8 @@ namespace GifMake.Pages
                     return;
                 _startPauseShortcut = value;
                 OnPropertyChanged(nameof(StartPauseShortcut));
+                // Each rule compares against the other two, so all three are checked again.
+                Validate();
             }
         }
 
@@ -44,6 +46,7 @@ namespace GifMake.Pages
                     return;
                 _stopShortcut = value;
                 OnPropertyChanged(nameof(StopShortcut));
+                Validate();
             }
         }
 
@@ -56,6 +59,7 @@ namespace GifMake.Pages
                     return;
                 _discardShortcut = value;
                 OnPropertyChanged(nameof(DiscardShortcut));
+                Validate();
             }
         }
 

@@ -51,7 +51,11 @@ namespace GifMake.Util
         {
             if (!string.IsNullOrEmpty(DisplayString))
                 return DisplayString;
-            return (string)KeyGestureConverter.ConvertTo(null, culture, this, typeof(string));
+            // KeyGestureConverter takes only a KeyGesture, so the text is built from the modifier
+            // and key converters in the same "Ctrl+A" form.
+            string key = (string)new KeyConverter().ConvertTo(null, culture, Key, typeof(string));
+            string modifiers = (string)new ModifierKeysConverter().ConvertTo(null, culture, Modifiers, typeof(string));
+            return string.IsNullOrEmpty(modifiers) ? key : modifiers + "+" + key;
         }
 
         public bool Matches(object targetElement, InputEventArgs inputEventArgs)
