@@ -212,7 +212,7 @@ namespace GifMake.Pages
 
         /// <summary>
         /// Id of the plan whose order was last requested. GetPaymentQRAsync ignores a request for
-        /// the same id.
+        /// the same id until that request fails or its order expires.
         /// </summary>
         private int olPageId;
 
@@ -349,8 +349,11 @@ namespace GifMake.Pages
                 });
             var (success, data) = await UrlHelp.GetAsync(UrlHelp.BaseUrl
                                                          + $"?class=Qihu&type=pay&token=YOUR_API_TOKEN&soft_type={UrlHelp.SoftType}&user_id={UserConfig.Instance.Uid}&pack_id={sp.Id}&packagename={UrlHelp.Packagename}&version={Config.Version}&mac_id=");
+            // A failed request forgets the plan's id, so the same plan can be asked for again.
             if (!success)
             {
+                olPageId = 0;
+                Execute.PostToUIThread(() => { Loading = false; });
                 return;
             }
 
@@ -361,6 +364,8 @@ namespace GifMake.Pages
             {
                 if (!success_pro.GetBoolean())
                 {
+                    olPageId = 0;
+                    Execute.PostToUIThread(() => { Loading = false; });
                     return;
                 }
             }
@@ -388,10 +393,12 @@ namespace GifMake.Pages
             payStatusCallback = PayStatusCallback;
             SDK360Wrapper.SDK360_Pay(ref orderRequest, out var oderResponse, payStatusCallback);
 
-            // A nonzero SDK error ends the dialog with DialogResult true and no QR code.
+            // A nonzero SDK error sets DialogResult true and shows no QR code; like a failed
+            // request, it forgets the plan's id.
             if (oderResponse.nErrno != 0)
             {
-                Execute.PostToUIThread(() => { DialogResult = true; });
+                olPageId = 0;
+                Execute.PostToUIThread(() => { DialogResult = true; Loading = false; });
 
                 return;
             }
@@ -450,6 +457,8 @@ namespace GifMake.Pages
             Execute.PostToUIThread(() => { Loading = false; });
             if (!expireCancel)
                 return;
+            // A polled order has ended, so refreshing the same plan opens a new one.
+            olPageId = 0;
             Execute.PostToUIThread(() =>
             {
                 ShowRefresh = true;
