@@ -323,6 +323,7 @@ namespace GifMake.Pages {
             Config.Instance.RecorderHeight = IsFullScreen ? oh : Height;
             Config.Instance.LatestFps = Fps;
             Config.Save();
+            _capture.Dispose();
 
             base.OnClose();
         }
@@ -388,6 +389,7 @@ namespace GifMake.Pages {
                     Stage = Stage.Recording;
                     // Each new recording gets a fresh timer. Integer division gives the interval,
                     // e.g. 15 fps gives 1000 / 15 = 66 ms.
+                    _capture.Dispose();
                     _capture = new System.Windows.Forms.Timer {
                         Interval = 1000 / Fps,
                     };
@@ -623,8 +625,13 @@ namespace GifMake.Pages {
         /// Takes ownership of bt: it is copied into a new Bitmap for saving, then disposed.
         /// </summary>
         private void AddFrames(string filename, Image bt) {
-            using (var bp = new Bitmap(bt))
-                bp.Save(filename);
+            // A discard may have deleted the folder before this queued save runs.
+            try {
+                using (var bp = new Bitmap(bt))
+                    bp.Save(filename);
+            } catch (Exception e) {
+                LogWriter.Log(e, "Saving a recorded frame");
+            }
             bt.Dispose();
         }
     }
