@@ -312,7 +312,7 @@ namespace GifMake.Pages
         #endregion 上方面板
 
         #region _timerPreview
-        private readonly System.Windows.Forms.Timer _timerPreview = new System.Windows.Forms.Timer();
+        private readonly System.Windows.Forms.Timer _timerPreview = new System.Windows.Forms.Timer { Interval = 66 };
 
         #endregion 预览
 
@@ -520,11 +520,10 @@ namespace GifMake.Pages
             };
 
             if (dlg.ShowDialog() != true) return;
-            var extensions = dlg.FileNames.Select(Path.GetExtension).ToList();
+            // Path.GetExtension keeps the leading dot, which is dropped to match these lists.
+            var extensions = dlg.FileNames.Select(f => Path.GetExtension(f).TrimStart('.').ToLowerInvariant()).ToList();
             var media = new[] { "jpg", "jpeg", "gif", "bmp", "png" };
 
-            // The extensions returned by Path.GetExtension include the leading dot, while these
-            // lists are compared without one.
             if (extensions.Count(x => !string.IsNullOrEmpty(x) && (x.Equals("stg") || x.Equals("zip"))) > 0 &&
                 extensions.Count(x => !string.IsNullOrEmpty(x) && media.Contains(x)) > 0)
             {
@@ -540,7 +539,15 @@ namespace GifMake.Pages
             var fileNames = dlg.FileNames.ToList();
             await Task.Factory.StartNew(async () =>
             {
-                await ImportFromAsync(fileNames.ToList(), tokenSource.Token);
+                // The lambda is awaited only to its first await, so a failure is logged here.
+                try
+                {
+                    await ImportFromAsync(fileNames.ToList(), tokenSource.Token);
+                }
+                catch (Exception ex)
+                {
+                    LogWriter.Log(ex, "Import");
+                }
 
                 HideLoading();
                 IsImportVis = false;
@@ -711,11 +718,12 @@ namespace GifMake.Pages
             _recorder = viewModel;
             // A screen recording is inserted at the current selection through the insert dialog.
             // The dialog works on a copy, so cancelling leaves the project as it was.
+            // The window state is restored when the recorder hands its recording back.
             viewModel.ShowMain = s =>
             {
+                WindowState = oldState;
                 if (s?.Frames == null || !s.Any)
                 {
-                    WindowState = oldState;
                     return;
                 }
 
@@ -728,9 +736,6 @@ namespace GifMake.Pages
                 LoadSelectedStarter(0);
             };
             _windowManager.ShowWindow(viewModel);
-            // The window state is restored right after the recorder opens, not when recording
-            // finishes.
-            WindowState = oldState;
         }
 
         /// <summary>
@@ -994,7 +999,15 @@ namespace GifMake.Pages
             tokenSource = new CancellationTokenSource();
             _ = await Task.Factory.StartNew(async () =>
             {
-                await ImportFromAsync(fileNames.ToList(), tokenSource.Token);
+                // The lambda is awaited only to its first await, so a failure is logged here.
+                try
+                {
+                    await ImportFromAsync(fileNames.ToList(), tokenSource.Token);
+                }
+                catch (Exception ex)
+                {
+                    LogWriter.Log(ex, "Import");
+                }
 
                 HideLoading();
                 IsImportVis = false;
@@ -1038,9 +1051,9 @@ namespace GifMake.Pages
             ProjectInfo newp = new ProjectInfo().CreateProjectFolder(ProjectByType.Editor);
 
             // Files are imported in order of their names without extension, so that a numbered
-            // sequence such as frame1, frame2 keeps its order no matter what order the dialog
-            // returned them in.
-            var enumerable = fileList.OrderBy(o => Path.GetFileNameWithoutExtension(o));
+            // sequence such as frame1, frame2, frame10 keeps its order no matter what order the
+            // dialog returned them in. Numbers are padded with zeros so they sort by value.
+            var enumerable = fileList.OrderBy(o => Regex.Replace(Path.GetFileNameWithoutExtension(o), @"\d+", m => m.Value.PadLeft(20, '0')));
             foreach (string s in enumerable.ToArray())
             {
                 newp.Frames.AddRange(InsertInternal(s, newp.FullPath) ?? new List<FrameInfo>());
@@ -1838,7 +1851,7 @@ namespace GifMake.Pages
                         encoder.Frames.Add(BitmapFrame.Create(
                             ImageMethods.CropFrom(frame.Path, new Int32Rect((int)CropRect.Left, (int)CropRect.Top,
                                 (int)CropRect.Width, (int)CropRect.Height))));
-                        using Stream stream = File.OpenWrite(frame.Path);
+                        using Stream stream = File.Create(frame.Path);
                         encoder.Save(stream);
                     }
                     catch (Exception)
@@ -2463,15 +2476,16 @@ namespace GifMake.Pages
                                 string destPath =
                                     Path.Combine(Config.Instance.LatestImageOutputFolder,
                                         Config.Instance.LatestImageFilename + " " + frame.FrameNumber + ".png");
-                                // File.Copy without overwrite throws if the destination already
-                                // exists. The outer catch reports that as a save error.
-                                File.Copy(frame.Image, destPath);
+                                // Without the images' overwrite setting, File.Copy throws if
+                                // the destination already exists. The outer catch reports that as a
+                                // save error.
+                                File.Copy(frame.Image, destPath, overwriteOnSave);
                             }
 
                             break;
                         }
                         string zipTemp = Path.Combine(Config.Instance.LatestImageOutputFolder, Config.Instance.LatestImageFilename + ".zip");
-                        if (!Config.Instance.OverwriteOnSave && File.Exists(zipTemp))
+                        if (!overwriteOnSave && File.Exists(zipTemp))
                         {
                             OutFileExists = true;
                             AddTipInfo("文件名已被使用。请设置“覆盖”或选择另外的文件名。", "w");
@@ -2872,7 +2886,8 @@ namespace GifMake.Pages
 
 
 
-                _ = Task.Factory.StartNew(() =>
+                // The clipboard is only reachable from the UI thread.
+                if (copyToClipboard) Execute.OnUIThread(() =>
                 {
                     try
                     {
@@ -3104,9 +3119,9 @@ namespace GifMake.Pages
                         });
                     }, TaskCreationOptions.LongRunning);
 
-                    // If loading fails, the continuation still hides the loading indicator and
-                    // resets the selection.
-                    await task.ContinueWith(async t =>
+                    // If loading fails, the continuation on the unwrapped load still hides the
+                    // loading indicator and resets the selection.
+                    await task.Unwrap().ContinueWith(async t =>
                     {
                         if (!t.IsFaulted)
                             return;
