@@ -190,10 +190,9 @@ namespace GifMake.Pages
                         var projectFile = Path.Combine(di.FullName, "Project.json");
                         if (File.Exists(projectFile))
                         {
-                            string jsonString = File.ReadAllText(System.IO.Path.Combine(new[] { projectFile }));
-
                             try
                             {
+                                string jsonString = File.ReadAllText(System.IO.Path.Combine(new[] { projectFile }));
                                 var info = JsonSerializer.Deserialize<ProjectInfo>(jsonString);
 
                                 if (info == null)

@@ -125,12 +125,12 @@ namespace GifMake.Util
                             Config.Instance.LatestPhotoshopOutputFolder = defaultOutputFolder;
                         }
 
-                        // GetTempFileName creates a zero-byte file in the user's temp folder and
-                        // returns its path; only the base name is kept. For example, a path ending
-                        // in tmp3F2A.tmp gives tmp3F2A. The call runs on every successful load,
-                        // even when no file name is blank. The one name is shared by every blank
-                        // file-name setting below, so all of them receive the same value.
-                        string name = Path.GetFileNameWithoutExtension(Path.GetTempFileName());
+                        // GetRandomFileName returns a random name without creating any file; only
+                        // the base name is kept. For example, x2f4kq1b.3ze gives x2f4kq1b. The
+                        // call runs on every successful load, even when no file name is blank.
+                        // The one name is shared by every blank file-name setting below, so all
+                        // of them receive the same value.
+                        string name = Path.GetFileNameWithoutExtension(Path.GetRandomFileName());
                         if (String.IsNullOrEmpty(Config.Instance.LatestApngFilename))
                         {
                             Config.Instance.LatestApngFilename = name;
@@ -164,9 +164,10 @@ namespace GifMake.Util
                             Config.Instance.LatestPhotoshopFilename = name;
                         }
                     }
-                    catch
+                    catch (Exception e)
                     {
-                        // ignore load exceptions
+                        // The defaults stay in use; the log keeps why the file was not read.
+                        LogWriter.Log(e, "Load Config");
                     }
                 }
             }

@@ -86,8 +86,9 @@ namespace GifMake.Util
                 }
                 return (false, string.Empty);
             }
-            catch
+            catch (Exception e)
             {
+                LogWriter.Log(e, "PostUrl");
                 return (false, string.Empty);
             }
         }
@@ -145,7 +146,7 @@ namespace GifMake.Util
             {
                 var photo = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "gifmake", "Photo.png");
 
-                var stream = await http.GetStreamAsync(url);
+                using var stream = await http.GetStreamAsync(url);
                 using (var filestream = File.Open(photo, FileMode.Create))
                 {
                     await stream.CopyToAsync(filestream);
