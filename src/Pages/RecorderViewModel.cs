@@ -18,14 +18,14 @@ namespace GifMake.Pages {
     /// ShowMain.
     /// </summary>
     public class RecorderViewModel : Screen {
-        private readonly string sname = "GIF制作工具 v" + Config.Version;
+        private readonly string baseTitle = "GIF制作工具 v" + Config.Version;
 
         public bool IsRecording {
-            get => ani;
+            get => isRecording;
             set {
-                if (ani == value)
+                if (isRecording == value)
                     return;
-                ani = value;
+                isRecording = value;
                 NotifyOfPropertyChange(nameof(IsRecording));
             }
         }
@@ -40,28 +40,28 @@ namespace GifMake.Pages {
                 // Zero frames shows the bare name; otherwise the count is appended, e.g. 12 frames
                 // gives "<name> (12)".
                 if (frameCount == 0)
-                    Title = sname;
+                    Title = baseTitle;
                 else
-                    Title = string.Format("{0} ({1})", sname, frameCount);
+                    Title = string.Format("{0} ({1})", baseTitle, frameCount);
             }
         }
 
         public bool IsEnabled {
-            get => anj;
+            get => isEnabled;
             set {
-                if (anj == value)
+                if (isEnabled == value)
                     return;
-                anj = value;
+                isEnabled = value;
                 NotifyOfPropertyChange(nameof(IsEnabled));
             }
         }
 
         public Stage Stage {
-            get => ank;
+            get => stage;
             set {
-                if (ank == value)
+                if (stage == value)
                     return;
-                ank = value;
+                stage = value;
                 // The Stop and Discard guards depend on Stage, so they are re-raised here for
                 // Stylet to re-check the buttons.
                 NotifyOfPropertyChange(nameof(CanStopCommand));
@@ -71,207 +71,207 @@ namespace GifMake.Pages {
         }
 
         public ProjectInfo Project {
-            get => anl;
+            get => project;
             set {
-                if (object.Equals(anl, value))
+                if (object.Equals(project, value))
                     return;
-                anl = value;
+                project = value;
                 NotifyOfPropertyChange(nameof(Project));
             }
         }
 
         public string Title {
-            get => anm;
+            get => title;
             set {
-                if (string.Equals(anm, value, StringComparison.Ordinal))
+                if (string.Equals(title, value, StringComparison.Ordinal))
                     return;
-                anm = value;
+                title = value;
                 NotifyOfPropertyChange(nameof(Title));
             }
         }
 
         public int Width {
-            get => ann;
+            get => width;
             set {
-                if (ann == value)
+                if (width == value)
                     return;
-                ann = value;
+                width = value;
                 NotifyOfPropertyChange(nameof(Width));
             }
         }
 
         public int Height {
-            get => ano;
+            get => height;
             set {
-                if (ano == value)
+                if (height == value)
                     return;
-                ano = value;
+                height = value;
                 NotifyOfPropertyChange(nameof(Height));
             }
         }
 
         public double Top {
-            get => anp;
+            get => top;
             set {
-                if (anp == value)
+                if (top == value)
                     return;
-                anp = value;
+                top = value;
                 NotifyOfPropertyChange(nameof(Top));
             }
         }
 
         public double Left {
-            get => anq;
+            get => left;
             set {
-                if (anq == value)
+                if (left == value)
                     return;
-                anq = value;
+                left = value;
                 NotifyOfPropertyChange(nameof(Left));
             }
         }
 
         public int X {
-            get => anr;
+            get => x;
             set {
-                if (anr == value)
+                if (x == value)
                     return;
-                anr = value;
+                x = value;
                 NotifyOfPropertyChange(nameof(X));
             }
         }
 
         public int Y {
-            get => ans;
+            get => y;
             set {
-                if (ans == value)
+                if (y == value)
                     return;
-                ans = value;
+                y = value;
                 NotifyOfPropertyChange(nameof(Y));
             }
         }
 
         public int W {
-            get => ant;
+            get => w;
             set {
-                if (ant == value)
+                if (w == value)
                     return;
-                ant = value;
+                w = value;
                 NotifyOfPropertyChange(nameof(W));
             }
         }
 
         public int H {
-            get => anu;
+            get => h;
             set {
-                if (anu == value)
+                if (h == value)
                     return;
-                anu = value;
+                h = value;
                 NotifyOfPropertyChange(nameof(H));
             }
         }
 
         public int Fps {
-            get => anv;
+            get => fps;
             set {
-                if (anv == value)
+                if (fps == value)
                     return;
-                anv = value;
+                fps = value;
                 NotifyOfPropertyChange(nameof(Fps));
             }
         }
 
         public bool RecordClicked {
-            get => anw;
+            get => recordClicked;
             set {
-                if (anw == value)
+                if (recordClicked == value)
                     return;
-                anw = value;
+                recordClicked = value;
                 NotifyOfPropertyChange(nameof(RecordClicked));
             }
         }
 
         public double Scale {
-            get => anx;
+            get => scale;
             set {
-                if (anx == value)
+                if (scale == value)
                     return;
-                anx = value;
+                scale = value;
                 NotifyOfPropertyChange(nameof(Scale));
             }
         }
 
         public bool IsFullScreen {
-            get => any;
+            get => isFullScreen;
             set {
-                if (any == value)
+                if (isFullScreen == value)
                     return;
-                any = value;
+                isFullScreen = value;
                 NotifyOfPropertyChange(nameof(IsFullScreen));
             }
         }
 
         public ResizeMode ResizeMode {
-            get => anz;
+            get => resizeMode;
             set {
-                if (anz == value)
+                if (resizeMode == value)
                     return;
-                anz = value;
+                resizeMode = value;
                 NotifyOfPropertyChange(nameof(ResizeMode));
             }
         }
 
         public string RecordText {
-            get => aoa;
+            get => recordText;
             set {
-                if (string.Equals(aoa, value, StringComparison.Ordinal))
+                if (string.Equals(recordText, value, StringComparison.Ordinal))
                     return;
-                aoa = value;
+                recordText = value;
                 NotifyOfPropertyChange(nameof(RecordText));
             }
         }
 
         public bool DiscardVis {
-            get => aob;
+            get => discardVis;
             set {
-                if (aob == value)
+                if (discardVis == value)
                     return;
-                aob = value;
+                discardVis = value;
                 NotifyOfPropertyChange(nameof(DiscardVis));
             }
         }
 
         public Cursor Cursor {
-            get => aoc;
+            get => cursor;
             set {
-                if (Equals(aoc, value))
+                if (Equals(cursor, value))
                     return;
-                aoc = value;
+                cursor = value;
                 NotifyOfPropertyChange(nameof(Cursor));
             }
         }
 
-        private bool ani;
-        private bool anj = true;
+        private bool isRecording;
+        private bool isEnabled = true;
         private int frameCount;
-        private Stage ank;
-        private ProjectInfo anl;
-        private string anm;
-        private int ann = 400;
-        private int ano = 200;
-        private double anp;
-        private double anq;
-        private int anr;
-        private int ans;
-        private int ant;
-        private int anu;
-        private int anv;
-        private bool anw;
-        private double anx = 1;
-        private bool any;
-        private ResizeMode anz = ResizeMode.CanResize;
-        private string aoa;
-        private bool aob;
-        private Cursor aoc;
+        private Stage stage;
+        private ProjectInfo project;
+        private string title;
+        private int width = 400;
+        private int height = 200;
+        private double top;
+        private double left;
+        private int x;
+        private int y;
+        private int w;
+        private int h;
+        private int fps;
+        private bool recordClicked;
+        private double scale = 1;
+        private bool isFullScreen;
+        private ResizeMode resizeMode = ResizeMode.CanResize;
+        private string recordText;
+        private bool discardVis;
+        private Cursor cursor;
         private System.Windows.Forms.Timer _capture = new System.Windows.Forms.Timer();
         private Task<Image> _captureTask;
 
@@ -298,7 +298,7 @@ namespace GifMake.Pages {
         /// </summary>
         public RecorderViewModel(IEventAggregator events) {
             _events = events;
-            Title = sname;
+            Title = baseTitle;
             Top = Config.Instance.RecorderTop;
             Left = Config.Instance.RecorderLeft;
             Width = Config.Instance.RecorderWidth;
@@ -423,14 +423,14 @@ namespace GifMake.Pages {
                 // set at start.
                 case Stage.Recording:
                     Stage = Stage.Paused;
-                    Title = sname + "（已暂停）";
+                    Title = baseTitle + "（已暂停）";
                     DiscardVis = true;
                     _capture.Stop();
                     FrameRate.Stop();
                     break;
                 case Stage.Paused:
                     Stage = Stage.Recording;
-                    Title = sname;
+                    Title = baseTitle;
                     DiscardVis = true;
                     FrameRate.Start(_capture.Interval);
                     _capture.Start();
@@ -463,17 +463,17 @@ namespace GifMake.Pages {
         }
 
         public Action<ProjectInfo> ShowMain {
-            get => aod;
+            get => showMain;
             set {
                 if (Equals(ShowMain, value))
                     return;
-                aod = value;
+                showMain = value;
                 NotifyOfPropertyChange(nameof(ShowMain));
             }
         }
 
         public bool CanStopCommand => Stage == Stage.Recording || Stage == Stage.Paused;
-        private Action<ProjectInfo> aod;
+        private Action<ProjectInfo> showMain;
 
         /// <summary>
         /// Stage is set first so both guards turn false straight away. _stopRequested makes
@@ -559,15 +559,14 @@ namespace GifMake.Pages {
         private async void NormalAsync_Elapsed(object sender, EventArgs e) {
             _captureTask = Task.Factory.StartNew(() => Native.Capture(_size, _x, _y));
 
-            var rt = await _captureTask;
-            var bt = rt;
-            if (bt == null) return;
+            var image = await _captureTask;
+            if (image == null) return;
 
             // The name is built from FrameCount before it is incremented, so files are numbered
             // 0.png, 1.png and so on. FullPath must end with a separator.
             string filename = Project.FullPath + FrameCount + ".png";
             Project.Frames.Add(new FrameInfo(filename, FrameRate.GetMilliseconds(_snapDelay)));
-            ThreadPool.QueueUserWorkItem(a => AddFrames(filename, bt));
+            ThreadPool.QueueUserWorkItem(a => AddFrames(filename, image));
             FrameCount += 1;
         }
 
@@ -585,23 +584,22 @@ namespace GifMake.Pages {
             // The out values are written on the capture thread and read only after the await.
             _captureTask = Task.Factory.StartNew(() => Native.CaptureWithCursor(_size, _x, _y, out cursorPosX, out cursorPosY), TaskCreationOptions.PreferFairness);
 
-            var rt = await _captureTask;
-            var bt = rt;
-            if (bt == null) return;
+            var image = await _captureTask;
+            if (image == null) return;
 
             string filename = Project.FullPath + FrameCount + ".png";
             Project.Frames.Add(new FrameInfo(filename, FrameRate.GetMilliseconds(_snapDelay), cursorPosX, cursorPosY, RecordClicked));
-            ThreadPool.QueueUserWorkItem(a => AddFrames(filename, bt));
+            ThreadPool.QueueUserWorkItem(a => AddFrames(filename, image));
             FrameCount += 1;
         }
 
         private void Normal_Elapsed(object sender, EventArgs e) {
-            var bt = Native.Capture(_size, _x, _y);
-            if (bt == null) return;
+            var image = Native.Capture(_size, _x, _y);
+            if (image == null) return;
 
             string filename = Project.FullPath + FrameCount + ".png";
             Project.Frames.Add(new FrameInfo(filename, FrameRate.GetMilliseconds(_snapDelay)));
-            ThreadPool.QueueUserWorkItem(a => AddFrames(filename, bt));
+            ThreadPool.QueueUserWorkItem(a => AddFrames(filename, image));
             FrameCount++;
         }
 
@@ -610,29 +608,29 @@ namespace GifMake.Pages {
         /// </summary>
         private void Cursor_Elapsed(object sender, EventArgs e) {
             int cursorPosX, cursorPosY;
-            var bt = Native.CaptureWithCursor(_size, _x, _y, out cursorPosX, out cursorPosY);
-            if (bt == null) return;
+            var image = Native.CaptureWithCursor(_size, _x, _y, out cursorPosX, out cursorPosY);
+            if (image == null) return;
 
             string filename = Project.FullPath + FrameCount + ".png";
             // The frame is listed before its file is written. The PNG may not exist yet when the
             // list is read.
             Project.Frames.Add(new FrameInfo(filename, FrameRate.GetMilliseconds(_snapDelay), cursorPosX, cursorPosY, RecordClicked));
-            ThreadPool.QueueUserWorkItem(a => AddFrames(filename, bt));
+            ThreadPool.QueueUserWorkItem(a => AddFrames(filename, image));
             FrameCount += 1;
         }
 
         /// <summary>
-        /// Takes ownership of bt: it is copied into a new Bitmap for saving, then disposed.
+        /// Takes ownership of image: it is copied into a new Bitmap for saving, then disposed.
         /// </summary>
-        private void AddFrames(string filename, Image bt) {
+        private void AddFrames(string filename, Image image) {
             // A discard may have deleted the folder before this queued save runs.
             try {
-                using (var bp = new Bitmap(bt))
-                    bp.Save(filename);
+                using (var bitmap = new Bitmap(image))
+                    bitmap.Save(filename);
             } catch (Exception e) {
                 LogWriter.Log(e, "Saving a recorded frame");
             }
-            bt.Dispose();
+            image.Dispose();
         }
     }
 }
