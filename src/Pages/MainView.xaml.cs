@@ -68,12 +68,12 @@ namespace GifMake.Pages
                 switch (Keyboard.Modifiers)
                 {
                     case ModifierKeys.Alt:
-                        var vscrool = e.Delta > 0 ? -10.5d : 10.5d;
-                        MainScrollViewer.ScrollToVerticalOffset(MainScrollViewer.VerticalOffset + vscrool);
+                        var verticalStep = e.Delta > 0 ? -10.5d : 10.5d;
+                        MainScrollViewer.ScrollToVerticalOffset(MainScrollViewer.VerticalOffset + verticalStep);
                         break;
                     case ModifierKeys.Shift:
-                        var hscrool = e.Delta > 0 ? -10.5d : 10.5d;
-                        MainScrollViewer.ScrollToHorizontalOffset(MainScrollViewer.HorizontalOffset + hscrool);
+                        var horizontalStep = e.Delta > 0 ? -10.5d : 10.5d;
+                        MainScrollViewer.ScrollToHorizontalOffset(MainScrollViewer.HorizontalOffset + horizontalStep);
                         break;
                 }
                 return;

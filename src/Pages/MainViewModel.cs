@@ -399,7 +399,7 @@ namespace GifMake.Pages
 
             _ = Task.Factory.StartNew(async () =>
             {
-                var i = await UrlHelp.GetAsync($"{UrlHelp.BaseUrl}?class=System&type=OpenStatistics&token=YOUR_API_TOKEN&soft_type={UrlHelp.SoftType}&version={Config.Version}&mac_id={UrlHelp.MacId}");
+                _ = await UrlHelp.GetAsync($"{UrlHelp.BaseUrl}?class=System&type=OpenStatistics&token=YOUR_API_TOKEN&soft_type={UrlHelp.SoftType}&version={Config.Version}&mac_id={UrlHelp.MacId}");
             });
         }
 
@@ -418,13 +418,13 @@ namespace GifMake.Pages
             // while the first is still awaiting then cannot open a second dialog.
             if (updateDialog != null)
                 return;
-            var (b, i) = await UrlHelp.GetAsync($"{UrlHelp.BaseUrl}?class=System&type=Upgrade&token=YOUR_API_TOKEN&soft_type={UrlHelp.SoftType}&version={Config.Version}&necessary=false");
-            if (!b)
+            var (success, content) = await UrlHelp.GetAsync($"{UrlHelp.BaseUrl}?class=System&type=Upgrade&token=YOUR_API_TOKEN&soft_type={UrlHelp.SoftType}&version={Config.Version}&necessary=false");
+            if (!success)
                 return;
             if (updateDialog != null)
                 return;
             var updateModel = _ioc.Get<UpdateViewModel>();
-            using var json = JsonDocument.Parse(i);
+            using var json = JsonDocument.Parse(content);
             var root = json.RootElement.Clone();
             if (root.GetProperty("success").GetBoolean())
             {
@@ -588,7 +588,7 @@ namespace GifMake.Pages
 
             // The window state is saved before minimizing for recording. ShowMainAsync restores it
             // whether or not anything was recorded.
-            _ws = WindowState;
+            _savedWindowState = WindowState;
             WindowState = WindowState.Minimized;
             RecorderViewModel viewModel = _ioc.Get<RecorderViewModel>();
             _recorder = viewModel;
@@ -599,7 +599,7 @@ namespace GifMake.Pages
 
         public async Task ShowMainAsync(ProjectInfo projectinfo)
         {
-            WindowState = _ws;
+            WindowState = _savedWindowState;
 
             // An empty or cancelled recording returns to the import screen without touching the
             // current frames.
@@ -814,10 +814,10 @@ namespace GifMake.Pages
 
             // Selected frames are identified by FrameNumber, which has to match the frame's index
             // in Project.Frames at the time the undo state is saved.
-            var selectedIndexs = Frames.Where(o => o.IsSelected).Select(o => o.FrameNumber).ToList();
+            var selectedIndexes = Frames.Where(o => o.IsSelected).Select(o => o.FrameNumber).ToList();
             try
             {
-                ActionStack.SaveState(ActionStack.EditAction.Remove, Project.Frames, selectedIndexs);
+                ActionStack.SaveState(ActionStack.EditAction.Remove, Project.Frames, selectedIndexes);
             }
             catch
             {
@@ -828,7 +828,7 @@ namespace GifMake.Pages
             // The frames to delete are collected by their index before anything is removed.
             // Removing them inside the index lookup would shift the indexes of the frames after
             // them.
-            var list = Project.Frames.Where(o => selectedIndexs.Contains(Project.Frames.IndexOf(o))).ToList();
+            var list = Project.Frames.Where(o => selectedIndexes.Contains(Project.Frames.IndexOf(o))).ToList();
             foreach (var item in list)
             {
                 Project.Frames.Remove(item);
@@ -843,10 +843,9 @@ namespace GifMake.Pages
                     // ignored
                 }
             } 
-            foreach (int d in selectedIndexs)
+            foreach (int d in selectedIndexes)
             {
-                int indexed = d;
-                Frames.Remove(Frames.FirstOrDefault(o => o.FrameNumber == indexed));
+                Frames.Remove(Frames.FirstOrDefault(o => o.FrameNumber == d));
             }
 
             Project.Persist();
@@ -1048,24 +1047,24 @@ namespace GifMake.Pages
             }
 
 
-            ProjectInfo newp = new ProjectInfo().CreateProjectFolder(ProjectByType.Editor);
+            ProjectInfo newProject = new ProjectInfo().CreateProjectFolder(ProjectByType.Editor);
 
             // Files are imported in order of their names without extension, so that a numbered
             // sequence such as frame1, frame2, frame10 keeps its order no matter what order the
             // dialog returned them in. Numbers are padded with zeros so they sort by value.
-            var enumerable = fileList.OrderBy(o => Regex.Replace(Path.GetFileNameWithoutExtension(o), @"\d+", m => m.Value.PadLeft(20, '0')));
-            foreach (string s in enumerable.ToArray())
+            var sortedFiles = fileList.OrderBy(o => Regex.Replace(Path.GetFileNameWithoutExtension(o), @"\d+", m => m.Value.PadLeft(20, '0')));
+            foreach (string s in sortedFiles.ToArray())
             {
-                newp.Frames.AddRange(InsertInternal(s, newp.FullPath) ?? new List<FrameInfo>());
+                newProject.Frames.AddRange(InsertInternal(s, newProject.FullPath) ?? new List<FrameInfo>());
             }
 
             // If none of the files produced a frame, the current project is left in place. The new
             // project folder is only swapped in after at least one frame exists.
-            if (newp.Frames.Count == 0) return;
+            if (newProject.Frames.Count == 0) return;
 
             Project?.Clear();
 
-            Project = newp;
+            Project = newProject;
             Project.CreateMutex();
 
             int counter = 0;
@@ -1166,26 +1165,26 @@ namespace GifMake.Pages
         /// </summary>
         private void InsertImportFrom(List<string> fileList, CancellationToken cancellationToken)
         {
-            var newp = new ProjectInfo().CreateProjectFolder(ProjectByType.Editor);
+            var newProject = new ProjectInfo().CreateProjectFolder(ProjectByType.Editor);
 
             foreach (string s in fileList)
             {
-                newp.Frames.AddRange(InsertInternal(s, newp.FullPath) ?? new List<FrameInfo>());
+                newProject.Frames.AddRange(InsertInternal(s, newProject.FullPath) ?? new List<FrameInfo>());
             }
 
             // When no file produced a frame, the temporary project's mutex is released and the
             // method returns without showing the insert dialog.
-            if (!newp.Any)
+            if (!newProject.Any)
             {
-                newp.ReleaseMutex();
+                newProject.ReleaseMutex();
                 HideLoading();
                 return;
             }
 
-            newp.ReleaseMutex();
+            newProject.ReleaseMutex();
             InsertViewModel dialog = _ioc.Get<InsertViewModel>();
             dialog.ActualList = Project.Frames;
-            dialog.NewList = newp.Frames;
+            dialog.NewList = newProject.Frames;
             dialog.InsertAt = SelectedIndex;
 
             try
@@ -1199,7 +1198,7 @@ namespace GifMake.Pages
                     {
                         // The Add action records the insertion point and how many frames were
                         // added, so that undo can remove exactly that range.
-                        ActionStack.SaveState(ActionStack.EditAction.Add, dialog.After ? SelectedIndex + 1 : SelectedIndex, newp.Frames.Count);
+                        ActionStack.SaveState(ActionStack.EditAction.Add, dialog.After ? SelectedIndex + 1 : SelectedIndex, newProject.Frames.Count);
                         Project.Frames = dialog.ActualList;
                         LoadSelectedStarter(SelectedIndex, Project.Frames.Count - 1);
                         HideLoading();
@@ -1347,7 +1346,7 @@ namespace GifMake.Pages
                 // The file name starts with the frame index and adds a timestamp down to
                 // ten-thousandths of a second. This keeps frames of the same import from colliding
                 // inside the shared project folder.
-                string rName = Path.Combine(pathTemp, $"{i} {DateTime.Now:hh-mm-ss-ffff}.png");
+                string framePath = Path.Combine(pathTemp, $"{i} {DateTime.Now:hh-mm-ss-ffff}.png");
                 // GIF frame delays come from property item 20736 as a packed array of 32-bit
                 // values in hundredths of a second, so frame i reads bytes 4*i and the value is
                 // multiplied by 10 to get milliseconds. For example, a stored 5 becomes a 50 ms
@@ -1360,10 +1359,10 @@ namespace GifMake.Pages
                 using (var bitmap = new Bitmap(gifImage))
                 {
                     bitmap.SetResolution(gifImage.HorizontalResolution, gifImage.VerticalResolution);
-                    bitmap.Save(rName);
+                    bitmap.Save(framePath);
                 }
 
-                var frame = new FrameInfo(rName, (int)duration.TotalMilliseconds);
+                var frame = new FrameInfo(framePath, (int)duration.TotalMilliseconds);
                 listFrames.Add(frame);
             }
 
@@ -1374,7 +1373,7 @@ namespace GifMake.Pages
         {
             // Every still image is written as "0 <time>.png", so two images imported within the
             // same tick would share a name and the second would overwrite the first.
-            string rName = Path.Combine(pathTemp, $"0 {DateTime.Now:hh-mm-ss-ffff}.png");
+            string framePath = Path.Combine(pathTemp, $"0 {DateTime.Now:hh-mm-ss-ffff}.png");
 
             using (var bitmap = new Bitmap(sourceFileName))
             {
@@ -1404,13 +1403,13 @@ namespace GifMake.Pages
                         g.DrawImage(bitmap, new RectangleF(0f, 0f, w, h));
                     }
 
-                    b.Save(rName, ImageFormat.Png);
+                    b.Save(framePath, ImageFormat.Png);
                 }
             }
             GC.Collect();
             // A still image imports as a single frame with a fixed 66 ms delay, which matches the
             // default lastDelay used by the preview timer.
-            return new List<FrameInfo> { new FrameInfo(rName, 66) };
+            return new List<FrameInfo> { new FrameInfo(framePath, 66) };
         }
 
         /// <summary>
@@ -1426,11 +1425,11 @@ namespace GifMake.Pages
             try
             {
                 int x = 0;
-                foreach (string attachment in from frame in project.Frames
-                                              let attachment = frame.Path
-                                              select attachment)
+                foreach (string framePath in from frame in project.Frames
+                                              let framePath = frame.Path
+                                              select framePath)
                 {
-                    File.Delete(attachment);
+                    File.Delete(framePath);
                     x++;
                 }
 
@@ -1679,11 +1678,11 @@ namespace GifMake.Pages
             control.CanResize = true;
             _ = Task.Factory.StartNew(() =>
             {
-                List<int> overlaped = OverlayAsync(render, 96.0);
+                List<int> overlaidIndexes = OverlayFrames(render, 96.0);
                 Project.Persist();
                 // An empty selection gives an empty index list, and Min then throws inside the
                 // task. The loading indicator is never hidden in that case.
-                UpdateSelected(overlaped.Min(), overlaped.Max());
+                UpdateSelected(overlaidIndexes.Min(), overlaidIndexes.Max());
                 HideLoading();
                 PanelClose();
             });
@@ -1720,9 +1719,9 @@ namespace GifMake.Pages
 
                 _ = Task.Factory.StartNew(() =>
                 {
-                    List<int> overlaped = OverlayAsync(render, 96.0);
+                    List<int> overlaidIndexes = OverlayFrames(render, 96.0);
                     Project.Persist();
-                    UpdateSelected(overlaped.Min(), overlaped.Max());
+                    UpdateSelected(overlaidIndexes.Min(), overlaidIndexes.Max());
                     HideLoading();
                     PanelClose();
                 });
@@ -1773,7 +1772,7 @@ namespace GifMake.Pages
         {
             ShowLoading();
 
-            List<int> selectedIndexs = Frames.Where(o => o.IsSelected).Select(o => o.FrameNumber).ToList();
+            List<int> selectedIndexes = Frames.Where(o => o.IsSelected).Select(o => o.FrameNumber).ToList();
 
             ActionStack.SaveState(ActionStack.EditAction.ImageAndProperties, Project.Frames,
                 Frames.Where(o => o.IsSelected)
@@ -1789,9 +1788,9 @@ namespace GifMake.Pages
             control.CanResize = true;
             _ = Task.Factory.StartNew(() =>
             {
-                List<int> overlaped = OverlayAsync(render, 96.0);
+                List<int> overlaidIndexes = OverlayFrames(render, 96.0);
                 Project.Persist();
-                UpdateSelected(overlaped.Min(), overlaped.Max());
+                UpdateSelected(overlaidIndexes.Min(), overlaidIndexes.Max());
                 HideLoading();
                 PanelClose();
             });
@@ -1834,9 +1833,9 @@ namespace GifMake.Pages
 
             // Crop applies to every frame regardless of selection, so the undo state records all
             // indexes.
-            List<int> selectedIndexs = Project.Frames.Select(x => Project.Frames.IndexOf(x)).ToList();
+            List<int> allIndexes = Project.Frames.Select(x => Project.Frames.IndexOf(x)).ToList();
 
-            ActionStack.SaveState(ActionStack.EditAction.ImageAndProperties, Project.Frames, selectedIndexs);
+            ActionStack.SaveState(ActionStack.EditAction.ImageAndProperties, Project.Frames, allIndexes);
             _ = Task.Factory.StartNew(() =>
             {
                 int counter = 0;
@@ -1916,13 +1915,13 @@ namespace GifMake.Pages
                 ? Frames.ToList()
                 : Frames.Where(o => o.IsSelected).ToList();
 
-            List<int> selectedIndexs = flipRotateType == FlipRotateType.RotateLeft90 || flipRotateType == FlipRotateType.RotateRight90
+            List<int> changedIndexes = flipRotateType == FlipRotateType.RotateLeft90 || flipRotateType == FlipRotateType.RotateRight90
                 ? Project.Frames.Select(x => Project.Frames.IndexOf(x)).ToList()
                 : Frames.Where(o => o.IsSelected)
                     .Select(o => o.FrameNumber)
                     .ToList();
 
-            ActionStack.SaveState(ActionStack.EditAction.ImageAndProperties, Project.Frames, selectedIndexs);
+            ActionStack.SaveState(ActionStack.EditAction.ImageAndProperties, Project.Frames, changedIndexes);
 
             _ = Task.Factory.StartNew(() =>
             {
@@ -1933,7 +1932,7 @@ namespace GifMake.Pages
                     {
                         BitmapSource bitmap = ImageMethods.SourceFrom(frame.Image, null);
 
-                        Transform transformType = null;
+                        Transform transform = null;
 
                         switch (flipRotateType)
                         {
@@ -1941,27 +1940,27 @@ namespace GifMake.Pages
                             case FlipRotateType.FlipVertical:
                                 // A scale of -1 about the centre (0.5, 0.5) mirrors the image in
                                 // place, so the result keeps the original bounds.
-                                transformType = new ScaleTransform(1, -1, 0.5, 0.5);
+                                transform = new ScaleTransform(1, -1, 0.5, 0.5);
                                 break;
 
                             case FlipRotateType.FlipHorizontal:
-                                transformType = new ScaleTransform(-1, 1, 0.5, 0.5);
+                                transform = new ScaleTransform(-1, 1, 0.5, 0.5);
                                 break;
 
                             case FlipRotateType.RotateLeft90:
-                                transformType = new RotateTransform(-90, 0.5, 0.5);
+                                transform = new RotateTransform(-90, 0.5, 0.5);
                                 break;
 
                             case FlipRotateType.RotateRight90:
-                                transformType = new RotateTransform(90, 0.5, 0.5);
+                                transform = new RotateTransform(90, 0.5, 0.5);
                                 break;
 
                             default:
-                                transformType = new ScaleTransform(1, 1, 0.5, 0.5);
+                                transform = new ScaleTransform(1, 1, 0.5, 0.5);
                                 break;
                         }
 
-                        var transformBitmap = new TransformedBitmap(bitmap, transformType);
+                        var transformBitmap = new TransformedBitmap(bitmap, transform);
 
                         var encoder = new PngBitmapEncoder();
                         encoder.Frames.Add(BitmapFrame.Create(transformBitmap));
@@ -2021,27 +2020,26 @@ namespace GifMake.Pages
                 // the first ReduceFactor and removing the rest of each cycle. With factor 2 and
                 // count 1, frames 2, 5, 8, ... are removed.
                 int reduce = Config.Instance.ReduceFactor + Config.Instance.ReduceCount;
-                var selectedIndexs = new List<int>();
+                var removedIndexes = new List<int>();
                 foreach (FrameItem frame in Frames)
                 {
                     if ((c % reduce) >= Config.Instance.ReduceFactor)
                     {
-                        selectedIndexs.Add(c);
+                        removedIndexes.Add(c);
                     }
                     c++;
                 }
-                ActionStack.SaveState(ActionStack.EditAction.Remove, Project.Frames, selectedIndexs);
+                ActionStack.SaveState(ActionStack.EditAction.Remove, Project.Frames, removedIndexes);
                 // Frames are removed by their original indexes. IndexOf is evaluated while
                 // RemoveAll is iterating, which depends on List.RemoveAll not compacting the list
                 // until it has finished its scan.
-                Project.Frames.RemoveAll(o => selectedIndexs.Contains(Project.Frames.IndexOf(o)));
+                Project.Frames.RemoveAll(o => removedIndexes.Contains(Project.Frames.IndexOf(o)));
 
-                foreach (int d in selectedIndexs)
+                foreach (int index in removedIndexes)
                 {
-                    int indexed = d;
                     try
                     {
-                        var item = Frames.FirstOrDefault(o => o.FrameNumber == indexed);
+                        var item = Frames.FirstOrDefault(o => o.FrameNumber == index);
                         Frames.Remove(item);
                         // If an item is not found, Remove(null) does nothing and File.Delete(null)
                         // throws. That throw is swallowed, so the remaining indexes are still
@@ -2090,18 +2088,18 @@ namespace GifMake.Pages
             {
                 // Selection is read inside the background task, so it reflects the UI state at the
                 // moment the task runs rather than when Apply was clicked.
-                List<int> selectedIndexs = Frames.Where(o => o.IsSelected).Select(o => o.FrameNumber).ToList();
+                List<int> selectedIndexes = Frames.Where(o => o.IsSelected).Select(o => o.FrameNumber).ToList();
 
-                ActionStack.SaveState(ActionStack.EditAction.Properties, Project.Frames, selectedIndexs);
+                ActionStack.SaveState(ActionStack.EditAction.Properties, Project.Frames, selectedIndexes);
 
-                foreach (int index in selectedIndexs)
+                foreach (int index in selectedIndexes)
                 {
                     Project.Frames[index].Delay = delay;
                 }
 
                 Project.Persist();
 
-                UpdateSelected(selectedIndexs);
+                UpdateSelected(selectedIndexes);
 
                 HideLoading();
                 PanelClose();
@@ -2114,11 +2112,11 @@ namespace GifMake.Pages
 
             _ = Task.Factory.StartNew(() =>
             {
-                List<int> selectedIndexs = Frames.Where(o => o.IsSelected).Select(o => o.FrameNumber).ToList();
+                List<int> selectedIndexes = Frames.Where(o => o.IsSelected).Select(o => o.FrameNumber).ToList();
 
-                ActionStack.SaveState(ActionStack.EditAction.Properties, Project.Frames, selectedIndexs);
+                ActionStack.SaveState(ActionStack.EditAction.Properties, Project.Frames, selectedIndexes);
 
-                foreach (int index in selectedIndexs)
+                foreach (int index in selectedIndexes)
                 {
                     Project.Frames[index].Delay += delay;
 
@@ -2132,7 +2130,7 @@ namespace GifMake.Pages
 
                 Project.Persist();
 
-                UpdateSelected(selectedIndexs);
+                UpdateSelected(selectedIndexes);
                 HideLoading();
                 PanelClose();
             });
@@ -2523,7 +2521,7 @@ namespace GifMake.Pages
                 // Image and project exports finish above.
                 if (Config.Instance.SaveType != Export.Images && Config.Instance.SaveType != Export.Project)
                 {
-                    SaveAsync(Project.Frames, param, 1.0, projectToo, Config.Instance.SaveType == Export.Gif);
+                    SendToEncoder(Project.Frames, param, 1.0, projectToo, Config.Instance.SaveType == Export.Gif);
                 }
             }
             catch (Exception ex)
@@ -2820,7 +2818,7 @@ namespace GifMake.Pages
 
         #region FFmpeg & GifSki Save
 
-        private bool SaveAsync(List<FrameInfo> listFrames, Parameters param, double scale, bool projectToo, bool usePadding = false)
+        private bool SendToEncoder(List<FrameInfo> listFrames, Parameters param, double scale, bool projectToo, bool usePadding = false)
         {
             ShowLoading(true);
 
@@ -2866,19 +2864,19 @@ namespace GifMake.Pages
                 // The project file and frames are staged in an "Export" subfolder of the project
                 // and then zipped. The folder is wiped before and removed after, so the archive
                 // holds only this export.
-                var pt = Path.Combine(Project.FullPath, "Export");
-                if (Directory.Exists(pt)) Directory.Delete(pt, true);
-                DirectoryInfo di = Directory.CreateDirectory(pt);
+                var exportFolder = Path.Combine(Project.FullPath, "Export");
+                if (Directory.Exists(exportFolder)) Directory.Delete(exportFolder, true);
+                DirectoryInfo di = Directory.CreateDirectory(exportFolder);
 
-                File.Copy(Project.ProjectPath, Path.Combine(pt, "Project.json"));
+                File.Copy(Project.ProjectPath, Path.Combine(exportFolder, "Project.json"));
 
 
-                int y = 0;
+                int counter = 0;
                 foreach (FrameInfo item in Project.Frames)
                 {
                     File.Copy(item.Path, System.IO.Path.Combine(di.FullName, System.IO.Path.GetFileName(item.Path)), true);
-                    y++;
-                    UpdateProgress(y, Project.Frames.Count);
+                    counter++;
+                    UpdateProgress(counter, Project.Frames.Count);
                 }
 
                 ZipFile.CreateFromDirectory(di.FullName, fileName);
@@ -2967,26 +2965,26 @@ namespace GifMake.Pages
             // A PackDay above 4000 selects the NDVipViewModel dialog instead of VIPViewModel.
             if(UserConfig.Instance.PackDay > 4000)
             {
-                var viewModel3 = _ioc.Get<NDVipViewModel>();
-                viewModel3.CloseAction = async () =>
+                var ndVipViewModel = _ioc.Get<NDVipViewModel>();
+                ndVipViewModel.CloseAction = async () =>
                 {
                     await _dialogCoordinator.HideMetroDialogAsync(this, dialog);
                 };
                 dialog = new CustomDialog() { DialogContentMargin = new GridLength(0), Background = Brushes.Transparent };
-                dialog.Content = _ioc.Get<IViewManager>().CreateAndBindViewForModelIfNecessary(viewModel3);
+                dialog.Content = _ioc.Get<IViewManager>().CreateAndBindViewForModelIfNecessary(ndVipViewModel);
                 await _dialogCoordinator.ShowMetroDialogAsync(this, dialog);
                 return;
             }
 
-            var viewModel2 = _ioc.Get<VIPViewModel>();
-            viewModel2.CloseAction = async () =>
+            var vipViewModel = _ioc.Get<VIPViewModel>();
+            vipViewModel.CloseAction = async () =>
             {
                 await _dialogCoordinator.HideMetroDialogAsync(this, dialog);
                 dialog = null;
                 System.GC.Collect();
             };
             dialog = new CustomDialog() { DialogContentMargin = new GridLength(0), Background = Brushes.Transparent };
-            dialog.Content = _ioc.Get<IViewManager>().CreateAndBindViewForModelIfNecessary(viewModel2);
+            dialog.Content = _ioc.Get<IViewManager>().CreateAndBindViewForModelIfNecessary(vipViewModel);
             await _dialogCoordinator.ShowMetroDialogAsync(this, dialog);
         }
 
@@ -3183,19 +3181,19 @@ namespace GifMake.Pages
         /// <summary>
         /// With a total of 3 and a value of 2, progress shows 67%.
         /// </summary>
-        private void UpdateProgress(int v, int? all)
+        private void UpdateProgress(int value, int? total)
         {
             if (!ProgressVis)
                 ProgressVis = true;
-            // This check is only true when all is null and then dereferences it, so a null total
+            // This check is only true when total is null and then dereferences it, so a null total
             // throws here.
-            if (all == null && all.Value < 1)
+            if (total == null && total.Value < 1)
             {
-                ProgressValue = v;
+                ProgressValue = value;
                 return;
             }
 
-            ProgressValue = Convert.ToInt32((Convert.ToDouble(v) / all.Value) * 100);
+            ProgressValue = Convert.ToInt32((Convert.ToDouble(value) / total.Value) * 100);
         }
 
         #endregion Loading
@@ -3231,7 +3229,7 @@ namespace GifMake.Pages
             }
         }
 
-        private void UpdateSelected(List<int> Indexs)
+        private void UpdateSelected(List<int> indexes)
         {
             Execute.PostToUIThread(() =>
             {
@@ -3239,7 +3237,7 @@ namespace GifMake.Pages
                 if (SelectedIndex >= Frames.Count) SelectedIndex = Frames.Count - 1;
                 if (SelectedIndex >= 0) ImageSource = GetBitmapImage(Frames[SelectedIndex].Image);
             });
-            foreach (int l in Indexs)
+            foreach (int l in indexes)
             {
                 int index = l;
                 FrameItem curr = Frames[l];
@@ -3268,10 +3266,10 @@ namespace GifMake.Pages
         /// same file path. The indexes that were changed are returned so the caller can refresh
         /// only that range. When forAll is false, the target frames are the selected ones.
         /// </summary>
-        private List<int> OverlayAsync(RenderTargetBitmap render, double dpi, bool forAll = false)
+        private List<int> OverlayFrames(RenderTargetBitmap render, double dpi, bool forAll = false)
         {
             List<FrameItem> list = !forAll ? Frames.Where(o => o.IsSelected).ToList() : Project.Frames.Select(o => new FrameItem { Image = o.Path, FrameNumber = Project.Frames.IndexOf(o), Delay = o.Delay }).ToList();
-            List<int> selectedIndexs = forAll ? Project.Frames.Select(x => Project.Frames.IndexOf(x)).ToList() : Frames.Where(o => o.IsSelected)
+            List<int> changedIndexes = forAll ? Project.Frames.Select(x => Project.Frames.IndexOf(x)).ToList() : Frames.Where(o => o.IsSelected)
                 .Select(o => o.FrameNumber)
                 .ToList();
             int counter = 0;
@@ -3307,7 +3305,7 @@ namespace GifMake.Pages
                 UpdateProgress(++counter, total);
             }
 
-            return selectedIndexs;
+            return changedIndexes;
         }
 
         #endregion FrameManagement
@@ -3357,9 +3355,9 @@ namespace GifMake.Pages
                                             (int)System.Math.Round(size.Height),
                                             dpi, dpi, PixelFormats.Pbgra32);
 
-            Visual dv = new DrawingVisual();
+            var dv = new DrawingVisual();
 
-            using (DrawingContext ctx = ((DrawingVisual)dv).RenderOpen())
+            using (DrawingContext ctx = dv.RenderOpen())
             {
                 var brush = new VisualBrush(source) { AutoLayoutContent = false, Stretch = Stretch.Fill };
                 double s = Other.Scale(source);
@@ -3368,8 +3366,8 @@ namespace GifMake.Pages
                 if (bounds.X < 0) bounds.X = 0;
                 if (bounds.Y < 0) bounds.Y = 0;
                 var point = new Point(bounds.X * scale, (bounds.Y) * scale);
-                var size2 = new Size(bounds.Width * scale, (bounds.Height) * scale);
-                ctx.DrawRectangle(brush, null, new Rect(point, size2));
+                var scaledSize = new Size(bounds.Width * scale, (bounds.Height) * scale);
+                ctx.DrawRectangle(brush, null, new Rect(point, scaledSize));
 
             }
 
@@ -3383,7 +3381,7 @@ namespace GifMake.Pages
         #region property
         private CancellationTokenSource tokenSource;
         private CustomDialog dialog;
-        private WindowState _ws;
+        private WindowState _savedWindowState;
         private FlipRotateType flipRotateType;
         private string _watermarkImage;
         private SelectRegin _cropRect;
