@@ -36,7 +36,7 @@ namespace GifMake.Util
         /// that holds it; Save gets the folder back through GetDirectoryName. It is assigned once
         /// in the static constructor, which finishes before any outside code can call Save.
         /// </summary>
-        private static readonly string appData;
+        private static readonly string configFilePath;
 
         /// <summary>
         /// Runs once, before the first use of any static member, so Instance is already populated
@@ -51,13 +51,13 @@ namespace GifMake.Util
             Instance = new Config();
             // Only the path is composed here. The gifmake folder is not created on load; Save
             // creates it when it first writes the file.
-            appData = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "gifmake", "Config.json");
+            configFilePath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "gifmake", "Config.json");
             // With no file yet, as on a first run, the default object stands. None of the folder
             // or file-name fill-ins below run, so those properties stay null until something
             // assigns them.
-            if (File.Exists(appData))
+            if (File.Exists(configFilePath))
             {
-                string contents = File.ReadAllText(appData);
+                string contents = File.ReadAllText(configFilePath);
                 // An empty or whitespace-only file is treated like a missing one. Deserialize
                 // would reject it with an exception, and skipping it keeps the defaults without
                 // entering the try.
@@ -2475,7 +2475,7 @@ namespace GifMake.Util
             {
                 // GetDirectoryName of the full file path gives the gifmake folder. The whitespace
                 // check skips creation when the path has no folder part.
-                string? directory = Path.GetDirectoryName(appData);
+                string? directory = Path.GetDirectoryName(configFilePath);
                 if (!String.IsNullOrWhiteSpace(directory) && !Directory.Exists(directory))
                 {
                     Directory.CreateDirectory(directory);
@@ -2495,7 +2495,7 @@ namespace GifMake.Util
                 string json = JsonSerializer.Serialize(Instance, options);
                 // WriteAllText creates or truncates the file, so the previous contents are fully
                 // replaced. An exception here is caught below like any earlier step.
-                File.WriteAllText(appData, json);
+                File.WriteAllText(configFilePath, json);
             }
             catch (Exception ex)
             {
