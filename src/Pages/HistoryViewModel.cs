@@ -151,19 +151,19 @@ namespace GifMake.Pages
             CloseAction?.Invoke();
         }
 
-        private bool first = false;
+        private bool loadedOnce = false;
 
         /// <summary>
         /// The view may load more than once; the list is built only the first time.
         /// </summary>
         protected override void OnViewLoaded()
         {
-            if (first)
+            if (loadedOnce)
             {
                 return;
             }
 
-            first = true;
+            loadedOnce = true;
             base.OnViewLoaded();
             // Scans folders off the UI thread; Loading is cleared on the UI thread whether the
             // scan succeeds, fails or finds nothing.
@@ -192,7 +192,7 @@ namespace GifMake.Pages
                         {
                             try
                             {
-                                string jsonString = File.ReadAllText(System.IO.Path.Combine(new[] { projectFile }));
+                                string jsonString = File.ReadAllText(projectFile);
                                 var info = JsonSerializer.Deserialize<ProjectInfo>(jsonString);
 
                                 if (info == null)
@@ -350,8 +350,7 @@ namespace GifMake.Pages
 
         private static long FileSize(string filePath)
         {
-            FileInfo fileInfo = new FileInfo(filePath);
-            return fileInfo.Length;
+            return new FileInfo(filePath).Length;
         }
     }
 }

@@ -14,7 +14,7 @@ namespace GifMake.Pages
             {
                 // List does not override Equals, so this compares references; changing the same
                 // list in place raises no notification, only assigning a new instance does.
-                if (object.Equals((object)this.ActualList, (object)value))
+                if (object.Equals(this.ActualList, value))
                     return;
                 actualList = value;
                 this.OnPropertyChanged(nameof(ActualList));
@@ -31,7 +31,7 @@ namespace GifMake.Pages
             {
                 // Reference comparison, as with ActualList: edits inside the current list are not
                 // announced.
-                if (object.Equals((object)this.NewList, (object)value))
+                if (object.Equals(this.NewList, value))
                     return;
                 newList = value;
                 this.OnPropertyChanged(nameof(NewList));
