@@ -843,9 +843,9 @@ namespace GifMake.Pages
                     // ignored
                 }
             } 
-            foreach (int d in selectedIndexes)
+            foreach (int index in selectedIndexes)
             {
-                Frames.Remove(Frames.FirstOrDefault(o => o.FrameNumber == d));
+                Frames.Remove(Frames.FirstOrDefault(o => o.FrameNumber == index));
             }
 
             Project.Persist();
